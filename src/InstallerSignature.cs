@@ -104,7 +104,7 @@ public static class InstallerSignature
 	[DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
 	private static extern int WinVerifyTrust(nint hwnd, ref Guid action, ref WintrustData data);
 
-	private static int WinVerifyTrustFile(string path)
+	internal static int WinVerifyTrustFile(string path)
 	{
 		// Both unmanaged buffers must stay alive until the close call returns; they are freed in
 		// finally.

@@ -144,7 +144,7 @@ public static class WdacPolicyBuilder
 
         // Let the engine fallback react, then retry with the policy built from
         // this install.
-        if (activation is BaseActivation.Restart or BaseActivation.RestartRequired)
+        if (activation != BaseActivation.Enforced)
         {
             // EnsureCurrent's result is ignored. The IsIntact check below decides whether the
             // retry happens.
@@ -178,8 +178,7 @@ public static class WdacPolicyBuilder
                     new { policy = Path.GetFileName(cip) });
                 reason = "citool_failed";
                 return false;
-            // This also covers a Restart or RestartRequired outcome that is still pending after
-            // the retry.
+            // A canary that ran, with or without its rollback, also after the retry.
             default:
                 reason = "canary_failed";
                 return false;

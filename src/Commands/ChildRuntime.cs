@@ -61,9 +61,9 @@ public sealed class ChildRuntime
             new XmlWdacCompiler(), ci, ProtectedStore.Root,
             // A child logged on → never touch the active policy. Enumerated sessions,
             // not the interactive SID: a connected session is a user.
-            childSessionActive: () => ChildSessions.Enumerate().Count > 0,
+            childSignedIn: () => ChildSessions.Enumerate().Count > 0,
             // Seed the active policy from a StarHelper-signed base.
-            seed: new BaseActivator(ci.UpdatePolicy).Activate);
+            activateBase: new BaseActivator(ci.UpdatePolicy).Activate);
 
         var sweeper = new ShelfProcessSweeper(
             () => wdac.Plan,
@@ -95,7 +95,7 @@ public sealed class ChildRuntime
             policy: Policy,
             sessions: Sessions,
             actions: actions,
-            now: () => DateTimeOffset.UtcNow,
+            clock: () => DateTimeOffset.UtcNow,
             enforcing: Enforcing,
             // An acked command must survive a restart. The updates feature can also
             // defer a force-update until a quiet hour.
@@ -116,12 +116,12 @@ public sealed class ChildRuntime
         processGuard = new UnprotectedSessionGuard(
             localInventory, policyAllows, childProcesses, childSessionIds,
             unprotected: () => ProtectionState.Unprotected,
-            kioskEnabled: () => ShellBootstrap.KioskEnabled(),
+            kioskActive: () => ShellBootstrap.KioskEnabled(),
             // A process the shell recently activated stays.
-            trustedWhen: ShellActivations.IsRecent,
+            agentShellActivation: ShellActivations.IsRecent,
             // The spawn hook fires before Windows applies restricted attributes — the
             // one moment to stop a shell-spawned process from ever becoming restricted.
-            adoptAtCreation: startWatcher is { } w ? w.Adopt : null);
+            adopt: startWatcher is { } w ? w.Adopt : null);
         // A loss of protection triggers a guard run at once instead of waiting up to a second for
         // the loop. It runs off the event's thread and is still serialized by guardSync.
         ProtectionState.BecameUnprotected += () =>
@@ -130,10 +130,10 @@ public sealed class ChildRuntime
                 _ = Task.Run(RunGuard);
         };
         Pipe = new ChildPipeHandlers(Policy, Sessions, wdac, inventory, inventoryDir, tracker, wakePoller, RebuildPlan,
-            wallClock: () => DateTimeOffset.UtcNow,
+            clock: () => DateTimeOffset.UtcNow,
             // The service adopts (restricts) shell-spawned processes, which the session's
             // own narrow token cannot open.
-            adopt: startWatcher is { } starter ? starter.Adopt : null)
+            watchLaunch: startWatcher is { } starter ? starter.Adopt : null)
         {
             Updates = updates,
         };
@@ -178,11 +178,11 @@ public sealed class ChildRuntime
     {
         if (!Enforcing())
             return;
-        int ended;
+        bool ended;
         lock (guardSync)
             ended = processGuard.SweepFailClosed();
-        if (ended > 0)
-            RemoteLog.Warn("guard", "programs started before the policy were ended", ("processes", ended));
+        if (ended)
+            RemoteLog.Warn("guard", "programs started before the policy were ended", null);
     }
 
     /// <summary>
@@ -364,7 +364,7 @@ public sealed class ChildRuntime
             RemoteLog.Error("inventory", "catalog unavailable — every app blocked", ("path", path), ("error", ex.Message));
             // The fallback has a "blocked" default and no rules, so every app is blocked instead
             // of the agent failing at startup.
-            return new InventoryCatalog(new CatalogDocument(1, "blocked", []), overrides: null);
+            return new InventoryCatalog(new CatalogDocument(1, "blocked", []), serverContact: null);
         }
     }
 }

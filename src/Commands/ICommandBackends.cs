@@ -1,3 +1,5 @@
+using ProcessPipes;
+
 namespace ValbeLor.Commands;
 
 /// <summary>

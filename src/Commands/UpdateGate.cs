@@ -50,6 +50,8 @@ public sealed class UpdateGate
     private readonly Action<int> logoff;
     private readonly object sync = new();
     private PendingUpdate? pending;
+    // The version whose install this process already released, so a quiet moment releases it once.
+    private string? released;
 
     public UpdateGate(
         IPendingUpdateStore store,
@@ -172,6 +174,73 @@ public sealed class UpdateGate
             pending = p with { Staged = staged };
             Persist();
         }
+    }
+
+    /// <summary>
+    /// The clock's call: serves a logoff that is due, then releases a staged update that no
+    /// deferral holds at the first quiet moment (see <see cref="InstallBlocked"/>).
+    /// </summary>
+    public void Tick()
+    {
+        Action? release = null;
+        lock (sync)
+        {
+            if (pending is not { } p)
+            {
+                return;
+            }
+
+            var now = clock();
+            if (p.LogoffAt is { } at && at <= now)
+            {
+                ServeLogoff(p, now);
+                return;
+            }
+
+            // A staged update waits while a deferral holds, while it is already released, or while
+            // a child is signed in or the strict base is deployed.
+            if (p.Staged && !(p.DeferredUntil is { } until && until > now) && released != p.Version && !InstallBlocked())
+            {
+                released = p.Version;
+                release = InstallRequested;
+                RemoteLog.Info("update", "a quiet moment — the update installs now", new { version = p.Version });
+            }
+        }
+
+        release?.Invoke();
+    }
+
+    /// <summary>
+    /// Signs out the sessions the logoff names (every child session when it names none). Logoffs
+    /// within <see cref="ForcedLogoffWindow"/> of the first are one event; an update gets at most
+    /// <see cref="MaxForcedLogoffs"/> events, after which the logoff is dropped. Caller holds sync.
+    /// </summary>
+    private void ServeLogoff(PendingUpdate p, DateTimeOffset now)
+    {
+        bool sameEvent = p.ForcedWindowStart is { } start && now - start < ForcedLogoffWindow;
+        var cleared = p with { LogoffAt = null, LogoffBy = null, LogoffSessions = null };
+        if (!sameEvent && p.ForcedLogoffs >= MaxForcedLogoffs)
+        {
+            pending = cleared;
+            Persist();
+            RemoteLog.Warn("update", "forced logoff skipped — this update had its forced logoffs", new { version = p.Version, p.ForcedLogoffs });
+            return;
+        }
+
+        var signedIn = childSessions();
+        var sessions = (p.LogoffSessions ?? signedIn).Where(signedIn.Contains).Distinct().ToArray();
+        pending = cleared with
+        {
+            ForcedLogoffs = sameEvent ? p.ForcedLogoffs : p.ForcedLogoffs + 1,
+            ForcedWindowStart = sameEvent ? p.ForcedWindowStart : now,
+        };
+        Persist();
+        foreach (var session in sessions)
+        {
+            logoff(session);
+        }
+
+        RemoteLog.Info("update", "signed out for the update", new { version = p.Version, by = p.LogoffBy, sessions });
     }
 
     // ---------------------------------------------------- child: update now / later

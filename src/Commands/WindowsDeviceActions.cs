@@ -61,12 +61,12 @@ public sealed class WindowsDeviceActions : IDeviceActions
                 if (on)
                 {
                     // Shell switch first, then end the running explorer.
-                    PolicyApplier.ApplyForSession(account, sid);
+                    ShellBootstrap.PrepareChildProfile(sid, account);
                     KillInSession("explorer", sessionId);
                 }
                 else
                 {
-                    PolicyApplier.RemoveAccountEnforcement(account);
+                    ShellBootstrap.ClearChildProfile(sid, onlyIfRalvidorShell: true);
                     // Quoted so a space in the Windows folder path cannot split the command line.
                     SessionLaunch.LaunchInSession(sessionId, "\"" + explorer + "\"", false);
                 }

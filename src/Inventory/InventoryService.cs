@@ -165,28 +165,25 @@ public sealed class InventoryService
                 ? $"{app.PackageFamily}!{app.ApplicationId}"
                 : null;
             var decision = catalog.Decide(app);
-            // Publisher data is kept only when the signature is verified. Suggestible uses the
-            // same rule as the approval test in FloorAtScan.
+            // Publisher data is kept only when the signature is verified.
             applications.Add(new InventoryApp(
                 AppId: id,
-                Name: app.DisplayName,
+                DisplayName: app.DisplayName,
                 ExecutablePath: Path.GetFullPath(app.ExecutablePath),
                 Sha256: app.Sha256,
                 Publisher: app.SignatureVerified ? app.Publisher : null,
-                Sha256Verification: app.SignatureVerified ? "verified" : "unverifiable",
+                Verification: app.SignatureVerified ? "verified" : "unverifiable",
                 Category: decision.Category,
                 Icon: CacheIcon(app.IconBase64),
-                LegacyId: AppId.Legacy(app),
-                Reviewed: decision.Reviewed,
-                Verification: VerificationReasonOf(app),
+                LegacyAppId: AppId.Legacy(app),
+                CatalogNamed: !decision.FloorRisk,
+                VerificationReason: VerificationReasonOf(app),
                 PublisherName: app.SignatureVerified ? app.PublisherName : null,
                 PackageFamily: app.PackageFamily,
                 OriginalFilename: app.OriginalFilename,
                 AppCategory: (categories ?? AppCategories.Default).Classify(app),
-                PackageApp: packageApp,
-                PlatformFloor: FloorAtScan(app, decision),
-                Suggestible: decision.Category is "free" or "earn" or "paid" &&
-                    !decision.Reviewed));
+                Aumid: packageApp,
+                FloorReason: FloorAtScan(app, decision)));
         }
         // For a duplicate AppId, a blocked entry wins. Ties go to the path that sorts first
         // ignoring case. The final sort makes app order independent of scan order.

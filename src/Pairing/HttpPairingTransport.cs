@@ -68,6 +68,13 @@ public sealed class HttpPairingTransport : IPairingTransport, IDisposable
         return await SendAsync<PairingStatus>(req, ct).ConfigureAwait(false);
     }
 
+    /// <summary>The pairing signal: proof that the route answers now. 404 means the route has no pairing.</summary>
+    public async Task<PairingReply<object>> ProbeAsync(string baseUrl, CancellationToken ct)
+    {
+        using var req = new HttpRequestMessage(HttpMethod.Get, Endpoint(baseUrl, "family/mdm/pc-pairing-signal"));
+        return await SendAsync<object>(req, ct).ConfigureAwait(false);
+    }
+
     private async Task<PairingReply<T>> SendAsync<T>(HttpRequestMessage req, CancellationToken ct)
         where T : class
     {

@@ -46,16 +46,3 @@ public readonly record struct PairingReply<T>(
         answer = Answer;
     }
 }
-
-/// <summary>
-/// Result classes: Ok on 2xx / Gone at 404-and-410 / RateLimited at 429 /
-/// Refused at 400, 401, 403, 409 and 422 / Unavailable on everything else.
-/// </summary>
-public enum PairingCallResult
-{
-    Ok,
-    Gone,
-    Refused,
-    RateLimited,
-    Unavailable
-}

@@ -72,8 +72,8 @@ public static class WdacPlanner
         var freeRules = free.OrderBy(a => a.AppId, StringComparer.Ordinal).Select(RuleFor).ToArray();
         return new WdacPlan(
             Supplementals: supplementals,
-            Shelves: shelfApps,
-            Base: openShelves =>
+            ShelfApps: shelfApps,
+            BaseFor: openShelves =>
             {
                 // An unknown open shelf throws instead of being ignored. Opening full_access lifts
                 // every earn and paid app.

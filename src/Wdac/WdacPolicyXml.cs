@@ -22,3 +22,35 @@ public sealed record WdacPolicyInputs(
     public IReadOnlyList<string> ProgramFiles(string folder)
         => (ListFolder ?? WdacPolicyXml.ListProgramFiles)(folder);
 }
+
+public static partial class WdacPolicyXml
+{
+    /// <summary>Extensions of the files that carry code an app's folder runs.</summary>
+    private static readonly HashSet<string> ProgramExtensions = new(StringComparer.OrdinalIgnoreCase)
+    {
+        ".exe", ".dll", ".ocx", ".cpl", ".com",
+    };
+
+    /// <summary>The program files of an app's folder and its subfolders, in a stable order, at most
+    /// <see cref="MaxFolderFiles"/>. An unreadable folder has none.</summary>
+    public static IReadOnlyList<string> ListProgramFiles(string folder)
+    {
+        try
+        {
+            return Directory.EnumerateFiles(folder, "*", new EnumerationOptions
+                {
+                    RecurseSubdirectories = true,
+                    IgnoreInaccessible = true,
+                    AttributesToSkip = FileAttributes.ReparsePoint,
+                })
+                .Where(f => ProgramExtensions.Contains(Path.GetExtension(f)))
+                .Order(StringComparer.OrdinalIgnoreCase)
+                .Take(MaxFolderFiles)
+                .ToArray();
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or ArgumentException)
+        {
+            return [];
+        }
+    }
+}

@@ -1,0 +1,116 @@
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+using ValbeLor.Commands;
+using ValbeLor.Pairing;
+using ValbeLor.Wdac;
+
+namespace ValbeLor;
+
+/// <summary>The agent's start: the Windows service <c>ValbeLor</c>, and a console program off Windows.</summary>
+public static class Program
+{
+    public static async Task Main(string[] args)
+    {
+        var builder = Host.CreateApplicationBuilder(args);
+        builder.Services.AddWindowsService(options => options.ServiceName = "ValbeLor");
+        builder.Logging.AddProvider(new FileLoggerProvider());
+        builder.Services.AddHostedService<AgentService>();
+        using var host = builder.Build();
+        RemoteLog.Logger = host.Services.GetRequiredService<ILoggerFactory>().CreateLogger("ValbeLor");
+        RemoteLog.Info("agent", "starting", new { version = AgentInfo.Version, switches = FileLog.SwitchNames(args) });
+        try { await host.RunAsync(); }
+        finally { FileLog.Close(); }
+    }
+}
+
+/// <summary>The hosted service: the five parts of <see cref="StartupOrder"/>, created and set going in its order.</summary>
+internal sealed class AgentService : BackgroundService
+{
+    /// <summary>How long the protection pass waits for the first inventory→plan build.</summary>
+    private static readonly TimeSpan PlanBuildWait = TimeSpan.FromMinutes(2);
+
+    private readonly Func<AgentConfig> cfg = () => AgentConfig.Current;
+    private ChildRuntime? runtime;
+    private PcPairingService? pairing;
+
+    protected override async Task ExecuteAsync(CancellationToken stop)
+    {
+        // The host's start returns before the parts start.
+        await Task.Yield();
+        var pass = StartupOrder.Run(
+            startPipe: () => Run("pipe", new ConsolePipe(() => runtime?.Pipe, () => pairing).RunAsync(stop)),
+            startBackend: () => StartBackend(stop),
+            startEnforcement: StartEnforcement,
+            startClock: () => Run("clock", runtime!.RunClockAsync(stop)),
+            startProtectionPass: () => Task.Run(() => ProtectionPass(runtime!, cfg), stop));
+        await Run("protection pass", pass);
+        try { await Task.Delay(Timeout.Infinite, stop); }
+        catch (OperationCanceledException) { }
+    }
+
+    private void StartBackend(CancellationToken stop)
+    {
+        var store = new PairingStore();
+        pairing = new PcPairingService(new HttpPairingTransport(), store, cfg,
+            needed: () => !cfg().HasDeviceCredential,
+            accounts: () => PairingAccountList.From(AccountManager.TryEnumerateOrLastKnown().Accounts,
+                AccountManager.LoadTrustedClassifications()),
+            clock: () => DateTimeOffset.UtcNow,
+            approved: () => RemoteLog.Info("pairing", "pairing approved — waiting for the backend part to take it"));
+        RemoteLog.Info("agent", "backend part started", new { routes = PairingRoutes.For(cfg()).Count });
+        _ = Run("pairing", pairing.RunAsync(stop));
+    }
+
+    private void StartEnforcement()
+    {
+        var host = new WindowsChildSessionHost();
+        var updates = new UpdateGate(new FilePendingUpdateStore(FilePendingUpdateStore.DefaultPath), () => DateTimeOffset.UtcNow,
+            () => ChildSessions.Enumerate().Select(s => s.SessionId).ToArray(),
+            WdacPolicyBuilder.IsStrictDeployed, host.Logoff);
+        runtime = new ChildRuntime(cfg, forceUpdate: _ => Task.CompletedTask, wakePoller: () => { }, updates);
+        runtime.Start();
+        var block = new WindowsDeviceActions(cfg, new ChildProcessTracker(), _ => null, () => { }, _ => Task.CompletedTask);
+        TamperGuard.LockChild = reason => block.BlockChildSessions(reason);
+        RemoteLog.Info("agent", "enforcement started", new { mode = cfg().Mode, child = runtime.ActiveChildSid is not null });
+    }
+
+    /// <summary>
+    /// What the agent checks and deploys once everything else runs: tamper, the strict base for a
+    /// classified child, the first plan, the recovery and safe-boot locks, the kiosk shell and the
+    /// public status.
+    /// </summary>
+    internal static void ProtectionPass(ChildRuntime runtime, Func<AgentConfig> cfg)
+    {
+        var enforcing = string.Equals(cfg().Mode, "enforce", StringComparison.OrdinalIgnoreCase);
+        var child = runtime.ActiveChildSid;
+        WdacBuildReport.Start();
+        TamperGuard.CheckAtStart();
+        if (WdacPolicyBuilder.EnsureCurrent() && enforcing && child is not null)
+        {
+            var ok = WdacPolicyBuilder.DeployStrict(out var reason, out var inventoryBase);
+            ProtectionState.ChildPolicyDeployed(ok, child, reason, inventoryBase);
+        }
+        if (runtime.WaitForPlanBuild(PlanBuildWait))
+            runtime.SweepAfterPolicyArrived();
+        ProtectionState.BuildFinished();
+        if (enforcing && child is not null)
+        {
+            RecoveryEnvironment.EnsureDisabled();
+            SafeBootRegistration.Ensure(true);
+        }
+        ShellBootstrap.ReconcileIfKioskChanged(runtime.Policy.Kiosk);
+        PublicStatus.Publish(cfg());
+        if (!enforcing) ProtectionState.EnforcementOff();
+        RemoteLog.Info("agent", "protection pass done", new { state = ProtectionState.State, enforcing, child = child is not null });
+    }
+
+    /// <summary>A part's task: its failure is logged, never lost.</summary>
+    private static async Task Run(string part, Task task)
+    {
+        RemoteLog.Info("agent", part + " started");
+        try { await task; }
+        catch (OperationCanceledException) { }
+        catch (Exception e) { RemoteLog.Error("agent", part + " failed", new { error = e.Message }); }
+    }
+}
