@@ -39,10 +39,10 @@ internal sealed class AgentService : BackgroundService
         // The host's start returns before the parts start.
         await Task.Yield();
         var pass = StartupOrder.Run(
-            startPipe: () => Run("pipe", new ConsolePipe(() => runtime?.Pipe, () => pairing).RunAsync(stop)),
+            startPipe: () => _ = Run("pipe", new ConsolePipe(() => runtime?.Pipe, () => pairing).RunAsync(stop)),
             startBackend: () => StartBackend(stop),
             startEnforcement: StartEnforcement,
-            startClock: () => Run("clock", runtime!.RunClockAsync(stop)),
+            startClock: () => _ = Run("clock", runtime!.RunClockAsync(stop)),
             startProtectionPass: () => Task.Run(() => ProtectionPass(runtime!, cfg), stop));
         await Run("protection pass", pass);
         try { await Task.Delay(Timeout.Infinite, stop); }

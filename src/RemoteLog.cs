@@ -67,7 +67,7 @@ public static class RemoteLog
         }
         catch (Exception e) when (e is NotSupportedException or InvalidOperationException or JsonException)
         {
-            element = JsonSerializer.SerializeToElement(new { unserializable = data.GetType().Name });
+            element = JsonSerializer.SerializeToElement(new { unserializable = data!.GetType().Name });
         }
         var name = level switch { LogLevel.Error => "error", LogLevel.Warning => "warn", _ => "info" };
         pending.Enqueue(new RemoteLogEntry(DateTimeOffset.UtcNow, name, tag, message, element));

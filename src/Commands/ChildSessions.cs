@@ -15,7 +15,7 @@ public static class ChildSessions
         {
             // A session whose identity cannot be resolved is skipped, never treated as a child.
             if (SessionLaunch.TryResolveSid(sessionId) is { } identity &&
-                AccountManager.GetClassification(identity.Account) == AccountRole.Child)
+                AccountManager.GetClassification(identity.Sid) == AccountRole.Child)
             {
                 found.Add((sessionId, identity.Account, identity.Sid));
             }

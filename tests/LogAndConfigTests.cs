@@ -1,0 +1,91 @@
+using System.Text.Json;
+
+namespace ValbeLor.Tests;
+
+public class LogAndConfigTests
+{
+    private static string DataOf(RemoteLogEntry entry) => entry.Data?.GetRawText() ?? "null";
+
+    [Fact]
+    public void RemoteLog_binds_every_call_shape_to_one_entry_each()
+    {
+        RemoteLog.TakePending();
+        RemoteLog.Info("t", "anonymous", new { a = 1 });
+        RemoteLog.Warn("t", "pairs", ("a", 1), ("b", "x"));
+        RemoteLog.Error("t", "dictionary", new() { ["a"] = 1 });
+        RemoteLog.Info("t", "one pair", ("a", 1));
+        Action<string, string, object> warn = RemoteLog.Warn;
+        warn("t", "delegate", new { c = 2 });
+        RemoteLog.Info("t", "no data");
+
+        var entries = RemoteLog.TakePending();
+        Assert.Equal(["anonymous", "pairs", "dictionary", "one pair", "delegate", "no data"], entries.Select(e => e.Message));
+        Assert.Equal(["info", "warn", "error", "info", "warn", "info"], entries.Select(e => e.Level));
+        Assert.Equal(["{\"a\":1}", "{\"a\":1,\"b\":\"x\"}", "{\"a\":1}", "{\"a\":1}", "{\"c\":2}", "null"], entries.Select(DataOf));
+        Assert.Empty(RemoteLog.TakePending());
+    }
+
+    [Fact]
+    public void RemoteLog_keeps_only_the_newest_entries_for_the_backend()
+    {
+        RemoteLog.TakePending();
+        for (var i = 0; i < RemoteLog.MaxPending + 10; i++) RemoteLog.Info("t", "n" + i);
+
+        var entries = RemoteLog.TakePending();
+        Assert.Equal(RemoteLog.MaxPending, entries.Count);
+        Assert.Equal("n10", entries[0].Message);
+    }
+
+    [Theory]
+    [InlineData("https://family.example/api", true)]
+    [InlineData("http://127.0.0.1:5080", true)]
+    [InlineData("http://localhost:5080", true)]
+    [InlineData("http://[::1]:5080", true)]
+    [InlineData("http://family.example", false)]
+    [InlineData("https://user:pw@family.example", false)]
+    [InlineData("ftp://family.example", false)]
+    [InlineData("not a url", false)]
+    public void Only_https_or_loopback_backends_are_pinnable(string url, bool pinnable) =>
+        Assert.Equal(pinnable, AgentConfig.IsPinnableBackend(url));
+
+    [Fact]
+    public void A_saved_change_is_seen_through_the_config_func()
+    {
+        using var dir = new TempDir();
+        var original = AgentConfig.FilePath;
+        AgentConfig.FilePath = dir.File("config.json");
+        try
+        {
+            Func<AgentConfig> cfg = () => AgentConfig.Current;
+            Assert.Equal("enforce", cfg().Mode);
+            Assert.False(cfg().HasBackend);
+
+            var changed = cfg();
+            changed.Mode = "record";
+            changed.BackendUrls = ["http://127.0.0.1:5080", "http://family.example"];
+            changed.DeviceAgentId = "agent-1";
+            changed.DeviceSecret = "s3cret";
+            changed.Save();
+
+            var seen = cfg();
+            Assert.Equal("record", seen.Mode);
+            Assert.True(seen.HasBackend);
+            Assert.True(seen.HasDeviceCredential);
+            Assert.Contains("\"device_agent_id\"", File.ReadAllText(AgentConfig.FilePath));
+        }
+        finally
+        {
+            AgentConfig.FilePath = original;
+        }
+    }
+
+    [Fact]
+    public void An_unreadable_settings_file_gives_the_defaults()
+    {
+        using var dir = new TempDir();
+        File.WriteAllText(dir.File("config.json"), "{ not json");
+        var cfg = AgentConfig.Load(dir.File("config.json"));
+        Assert.Equal("enforce", cfg.Mode);
+        Assert.False(cfg.HasDeviceCredential);
+    }
+}
