@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using ValbeLor.Commands;
 using ValbeLor.Inventory;
 using ValbeLor.Net;
 using ValbeLor.Pairing;
@@ -11,11 +12,18 @@ namespace ValbeLor;
 /// <summary>
 /// The device's calls to its family backend, each with the device credential
 /// (<c>X-RALVIDOR-Device: id.secret</c>) against the first configured entry point. The first
-/// answered call is recorded as <see cref="ServerContact"/>.
+/// successful call is recorded as <see cref="ServerContact"/>.
 /// </summary>
 public sealed class BackendClient : IDisposable
 {
     public const string DeviceHeader = "X-RALVIDOR-Device";
+
+    /// <summary>The wire is snake_case, as the pairing calls are.</summary>
+    internal static readonly JsonSerializerOptions Json = new()
+    {
+        PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower,
+        PropertyNameCaseInsensitive = true,
+    };
 
     private readonly Func<AgentConfig> cfg;
     private readonly HttpClient http;
@@ -47,6 +55,54 @@ public sealed class BackendClient : IDisposable
         return resp.StatusCode;
     }
 
+    /// <summary>The pulse: the device's state goes up, the parent's commands and app policy come back.</summary>
+    public async Task<HeartbeatAnswer> HeartbeatAsync(object heartbeat, CancellationToken ct)
+    {
+        using var resp = await SendAsync(HttpMethod.Post, "family/mdm/pc/heartbeat", heartbeat, ct);
+        await EnsureAcceptedAsync(resp, ct);
+        return await resp.Content.ReadFromJsonAsync<HeartbeatAnswer>(Json, ct) ?? new HeartbeatAnswer(null, null);
+    }
+
+    public async Task PostCommandAcksAsync(IReadOnlyList<CommandAck> acks, CancellationToken ct)
+    {
+        using var resp = await SendAsync(HttpMethod.Post, "family/mdm/pc/commands/acks", new { acks }, ct);
+        await EnsureAcceptedAsync(resp, ct);
+    }
+
+    /// <summary>The membership the account is assigned, or null when it has none.</summary>
+    public async Task<AssignedChildSession?> AssignedChildAsync(string sid, CancellationToken ct)
+    {
+        using var resp = await SendAsync(HttpMethod.Get, "family/mdm/pc/child-session?sid=" + Uri.EscapeDataString(sid), null, ct);
+        if (resp.StatusCode == HttpStatusCode.NotFound) return null;
+        await EnsureAcceptedAsync(resp, ct);
+        return await resp.Content.ReadFromJsonAsync<AssignedChildSession>(Json, ct);
+    }
+
+    /// <summary>The child's own sign-in, claimed for the account: ok with the backend's result, or its error.</summary>
+    public async Task<(bool Ok, string Error)> ClaimChildAsync(string sid, string token, CancellationToken ct)
+    {
+        using var resp = await SendAsync(HttpMethod.Post, "family/mdm/pc/child-claim", new { sid, token }, ct);
+        if (resp.StatusCode is HttpStatusCode.BadRequest or HttpStatusCode.Conflict or HttpStatusCode.UnprocessableEntity)
+            return (false, await CodeOf(resp, ct) ?? "refused");
+        await EnsureAcceptedAsync(resp, ct);
+        var answer = await resp.Content.ReadFromJsonAsync<JsonElement>(ct);
+        return (true, answer.TryGetProperty("result", out var result) ? result.ToString() : "claimed");
+    }
+
+    /// <summary>
+    /// A refused credential (401) throws <see cref="DeviceCredentialRejectedException"/>, a request
+    /// for an enrolment code <see cref="DeviceRegistrationNeedsCodeException"/>; any other failure
+    /// is an <see cref="HttpRequestException"/>.
+    /// </summary>
+    private async Task EnsureAcceptedAsync(HttpResponseMessage resp, CancellationToken ct)
+    {
+        if (resp.IsSuccessStatusCode) return;
+        if (resp.StatusCode == HttpStatusCode.Unauthorized) throw new DeviceCredentialRejectedException(cfg().DeviceAgentId);
+        var code = await CodeOf(resp, ct);
+        if (code == "device_agent_code_required") throw new DeviceRegistrationNeedsCodeException();
+        throw new HttpRequestException($"backend answered {(int)resp.StatusCode} {code}", null, resp.StatusCode);
+    }
+
     /// <summary>One call with the device credential. Without a credential nothing is sent.</summary>
     private async Task<HttpResponseMessage> SendAsync(HttpMethod method, string relative, object? body, CancellationToken ct)
     {
@@ -55,10 +111,10 @@ public sealed class BackendClient : IDisposable
         var baseUrl = PairingRoutes.For(config).FirstOrDefault()
             ?? throw new HttpRequestException("no backend configured");
         using var req = new HttpRequestMessage(method, new Uri(new Uri(baseUrl + "/"), relative));
-        if (body is not null) req.Content = JsonContent.Create(body, body.GetType());
+        if (body is not null) req.Content = JsonContent.Create(body, body.GetType(), options: Json);
         req.Headers.TryAddWithoutValidation(DeviceHeader, config.DeviceAgentId + "." + config.DeviceSecret);
         var resp = await http.SendAsync(req, ct);
-        contact.Record(DateTimeOffset.UtcNow);
+        if (resp.IsSuccessStatusCode) contact.Record(DateTimeOffset.UtcNow);
         return resp;
     }
 
@@ -78,6 +134,9 @@ public sealed class BackendClient : IDisposable
     }
 
     public void Dispose() => http.Dispose();
+
+    /// <summary>The pulse's answer: the parent's commands, and the app policy for the device's child.</summary>
+    public sealed record HeartbeatAnswer(IReadOnlyList<DeviceCommand>? Commands, ServerAppPolicy? AppPolicy);
 
     private sealed record InventoryReply(
         [property: JsonPropertyName("missing_icons")] IReadOnlyList<string>? MissingIcons = null,

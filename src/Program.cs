@@ -2,6 +2,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using ValbeLor.Commands;
+using ValbeLor.Inventory;
 using ValbeLor.Pairing;
 using ValbeLor.Wdac;
 
@@ -33,6 +34,10 @@ internal sealed class AgentService : BackgroundService
     private readonly Func<AgentConfig> cfg = () => AgentConfig.Current;
     private ChildRuntime? runtime;
     private PcPairingService? pairing;
+    private BackendClient? backend;
+    private BackendPulse? pulse;
+    private UpdateGate? updates;
+    private InventoryUploader? uploader;
 
     protected override async Task ExecuteAsync(CancellationToken stop)
     {
@@ -51,24 +56,30 @@ internal sealed class AgentService : BackgroundService
 
     private void StartBackend(CancellationToken stop)
     {
+        backend = new BackendClient(cfg);
+        pulse = new BackendPulse(cfg, backend, () => runtime?.Executor, () => runtime?.ActiveChildSid, () => updates, () => uploader);
         var store = new PairingStore();
         pairing = new PcPairingService(new HttpPairingTransport(), store, cfg,
             needed: () => !cfg().HasDeviceCredential,
             accounts: () => PairingAccountList.From(AccountManager.TryEnumerateOrLastKnown().Accounts,
                 AccountManager.LoadTrustedClassifications()),
             clock: () => DateTimeOffset.UtcNow,
-            approved: () => RemoteLog.Info("pairing", "pairing approved — waiting for the backend part to take it"));
-        RemoteLog.Info("agent", "backend part started", new { routes = PairingRoutes.For(cfg()).Count });
+            approved: () => BackendPulse.TakeApproval(pairing!, cfg));
+        RemoteLog.Info("agent", "backend part started", new { routes = PairingRoutes.For(cfg()).Count, paired = cfg().HasDeviceCredential });
         _ = Run("pairing", pairing.RunAsync(stop));
+        _ = Run("pulse", pulse.RunAsync(stop));
     }
 
     private void StartEnforcement()
     {
         var host = new WindowsChildSessionHost();
-        var updates = new UpdateGate(new FilePendingUpdateStore(FilePendingUpdateStore.DefaultPath), () => DateTimeOffset.UtcNow,
+        updates = new UpdateGate(new FilePendingUpdateStore(FilePendingUpdateStore.DefaultPath), () => DateTimeOffset.UtcNow,
             () => ChildSessions.Enumerate().Select(s => s.SessionId).ToArray(),
             WdacPolicyBuilder.IsStrictDeployed, host.Logoff);
-        runtime = new ChildRuntime(cfg, forceUpdate: _ => Task.CompletedTask, wakePoller: () => { }, updates);
+        runtime = new ChildRuntime(cfg, forceUpdate: _ => Task.CompletedTask, wakePoller: pulse!.Wake, updates);
+        runtime.Pipe.AssignedChild = backend!.AssignedChildAsync;
+        runtime.Pipe.ClaimChild = backend.ClaimChildAsync;
+        uploader = new InventoryUploader(runtime.Inventory, new BackendInventoryClient(() => backend));
         runtime.Start();
         var block = new WindowsDeviceActions(cfg, new ChildProcessTracker(), _ => null, () => { }, _ => Task.CompletedTask);
         TamperGuard.LockChild = reason => block.BlockChildSessions(reason);

@@ -159,28 +159,6 @@ public class StartTests
         Assert.Null(new ChildSessionGuard(policy, actions, () => false).Tick(now.AddSeconds(61), childActive: true));
     }
 
-    /// <summary>A machine-wide file the test writes, put back as it was afterwards.</summary>
-    private sealed class MachineFile : IDisposable
-    {
-        private readonly string path;
-        private readonly byte[]? before;
-
-        public MachineFile(string path, string? content)
-        {
-            this.path = path;
-            before = File.Exists(path) ? File.ReadAllBytes(path) : null;
-            if (content is null) return;
-            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-            File.WriteAllText(path, content);
-        }
-
-        public void Dispose()
-        {
-            if (before is null) File.Delete(path);
-            else File.WriteAllBytes(path, before);
-        }
-    }
-
     [Fact]
     public void The_protection_pass_deploys_the_strict_base_through_CiTool_for_a_classified_child()
     {

@@ -46,3 +46,25 @@ public sealed class FakeProcessTable(params RunningProcess[] processes) : IProce
         return true;
     }
 }
+
+/// <summary>A machine-wide file the test writes, put back as it was afterwards.</summary>
+public sealed class MachineFile : IDisposable
+{
+    private readonly string path;
+    private readonly byte[]? before;
+
+    public MachineFile(string path, string? content)
+    {
+        this.path = path;
+        before = File.Exists(path) ? File.ReadAllBytes(path) : null;
+        if (content is null) return;
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, content);
+    }
+
+    public void Dispose()
+    {
+        if (before is null) File.Delete(path);
+        else File.WriteAllBytes(path, before);
+    }
+}
