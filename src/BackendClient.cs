@@ -89,6 +89,24 @@ public sealed class BackendClient : IDisposable
         return (true, answer.TryGetProperty("result", out var result) ? result.ToString() : "claimed");
     }
 
+    /// <summary>The newest release the backend offers this device, or null when it offers none.</summary>
+    public async Task<AgentRelease?> LatestReleaseAsync(CancellationToken ct)
+    {
+        using var resp = await SendAsync(HttpMethod.Get, "family/mdm/pc/release", null, ct);
+        if (resp.StatusCode is HttpStatusCode.NoContent or HttpStatusCode.NotFound) return null;
+        await EnsureAcceptedAsync(resp, ct);
+        return await resp.Content.ReadFromJsonAsync<AgentRelease>(Json, ct);
+    }
+
+    /// <summary>Downloads a file from its path on the backend.</summary>
+    public async Task DownloadAsync(string path, string destination, CancellationToken ct)
+    {
+        using var resp = await SendAsync(HttpMethod.Get, path.TrimStart('/'), null, ct);
+        await EnsureAcceptedAsync(resp, ct);
+        await using var file = File.Create(destination);
+        await resp.Content.CopyToAsync(file, ct);
+    }
+
     /// <summary>
     /// A refused credential (401) throws <see cref="DeviceCredentialRejectedException"/>, a request
     /// for an enrolment code <see cref="DeviceRegistrationNeedsCodeException"/>; any other failure
@@ -134,6 +152,9 @@ public sealed class BackendClient : IDisposable
     }
 
     public void Dispose() => http.Dispose();
+
+    /// <summary>A release: its version, whether it is mandatory, the installer's path on the backend and its SHA-256.</summary>
+    public sealed record AgentRelease(string Version, bool Mandatory, string Path, string Sha256);
 
     /// <summary>The pulse's answer: the parent's commands, and the app policy for the device's child.</summary>
     public sealed record HeartbeatAnswer(IReadOnlyList<DeviceCommand>? Commands, ServerAppPolicy? AppPolicy);

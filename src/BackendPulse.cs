@@ -9,7 +9,8 @@ namespace ValbeLor;
 /// The device's pulse to its backend, every <see cref="Period"/> and at once when woken: the
 /// heartbeat carries the protection state, the update gate, the WDAC build report and the log
 /// entries waiting; the parent's commands in its answer run through the executor and their acks
-/// go back; the app policy in it is kept for the child; then the inventory uploader ticks.
+/// go back; the app policy in it is kept for the child; then the update check and the inventory
+/// uploader run.
 /// </summary>
 public sealed class BackendPulse
 {
@@ -21,11 +22,13 @@ public sealed class BackendPulse
     private readonly Func<string?> childSid;
     private readonly Func<UpdateGate?> updates;
     private readonly Func<InventoryUploader?> uploader;
+    private readonly Func<SelfUpdate?> selfUpdate;
     private readonly ServerAppPolicyStore appPolicies;
     private readonly SemaphoreSlim wake = new(0, 1);
 
     public BackendPulse(Func<AgentConfig> cfg, BackendClient backend, Func<CommandExecutor?> executor,
-        Func<string?> childSid, Func<UpdateGate?> updates, Func<InventoryUploader?> uploader, ServerAppPolicyStore? appPolicies = null)
+        Func<string?> childSid, Func<UpdateGate?> updates, Func<InventoryUploader?> uploader, Func<SelfUpdate?> selfUpdate,
+        ServerAppPolicyStore? appPolicies = null)
     {
         this.cfg = cfg;
         this.backend = backend;
@@ -33,6 +36,7 @@ public sealed class BackendPulse
         this.childSid = childSid;
         this.updates = updates;
         this.uploader = uploader;
+        this.selfUpdate = selfUpdate;
         this.appPolicies = appPolicies ?? ServerAppPolicyStore.Default;
     }
 
@@ -94,6 +98,15 @@ public sealed class BackendPulse
             catch (Exception e) when (e is IOException or UnauthorizedAccessException)
             {
                 RemoteLog.Warn("app_policy", "app policy not kept", new { error = e.Message });
+            }
+        }
+
+        if (selfUpdate() is { } update)
+        {
+            try { await update.CheckAsync(forced: false, ct); }
+            catch (Exception e) when (e is HttpRequestException or IOException or UnauthorizedAccessException)
+            {
+                RemoteLog.Warn("update", "update check failed", new { error = e.Message });
             }
         }
 

@@ -38,6 +38,7 @@ internal sealed class AgentService : BackgroundService
     private BackendPulse? pulse;
     private UpdateGate? updates;
     private InventoryUploader? uploader;
+    private SelfUpdate? selfUpdate;
 
     protected override async Task ExecuteAsync(CancellationToken stop)
     {
@@ -57,7 +58,7 @@ internal sealed class AgentService : BackgroundService
     private void StartBackend(CancellationToken stop)
     {
         backend = new BackendClient(cfg);
-        pulse = new BackendPulse(cfg, backend, () => runtime?.Executor, () => runtime?.ActiveChildSid, () => updates, () => uploader);
+        pulse = new BackendPulse(cfg, backend, () => runtime?.Executor, () => runtime?.ActiveChildSid, () => updates, () => uploader, () => selfUpdate);
         var store = new PairingStore();
         pairing = new PcPairingService(new HttpPairingTransport(), store, cfg,
             needed: () => !cfg().HasDeviceCredential,
@@ -76,8 +77,10 @@ internal sealed class AgentService : BackgroundService
         updates = new UpdateGate(new FilePendingUpdateStore(FilePendingUpdateStore.DefaultPath), () => DateTimeOffset.UtcNow,
             () => ChildSessions.Enumerate().Select(s => s.SessionId).ToArray(),
             WdacPolicyBuilder.IsStrictDeployed, host.Logoff);
-        runtime = new ChildRuntime(cfg, forceUpdate: _ => Task.CompletedTask, wakePoller: pulse!.Wake, updates);
-        runtime.Pipe.AssignedChild = backend!.AssignedChildAsync;
+        selfUpdate = new SelfUpdate(backend!, updates);
+        updates.InstallRequested = selfUpdate.Install;
+        runtime = new ChildRuntime(cfg, forceUpdate: selfUpdate.CheckNowAsync, wakePoller: pulse!.Wake, updates);
+        runtime.Pipe.AssignedChild = backend.AssignedChildAsync;
         runtime.Pipe.ClaimChild = backend.ClaimChildAsync;
         uploader = new InventoryUploader(runtime.Inventory, new BackendInventoryClient(() => backend));
         runtime.Start();
@@ -88,7 +91,7 @@ internal sealed class AgentService : BackgroundService
 
     /// <summary>
     /// What the agent checks and deploys once everything else runs: tamper, the strict base for a
-    /// classified child, the first plan, the recovery and safe-boot locks, the kiosk shell and the
+    /// classified child and the sign-in an update suspended, the first plan, the recovery and safe-boot locks, the kiosk shell and the
     /// public status.
     /// </summary>
     internal static void ProtectionPass(ChildRuntime runtime, Func<AgentConfig> cfg)
@@ -97,11 +100,14 @@ internal sealed class AgentService : BackgroundService
         var child = runtime.ActiveChildSid;
         WdacBuildReport.Start();
         TamperGuard.CheckAtStart();
+        var protectedNow = !enforcing || child is null;
         if (WdacPolicyBuilder.EnsureCurrent() && enforcing && child is not null)
         {
-            var ok = WdacPolicyBuilder.DeployStrict(out var reason, out var inventoryBase);
-            ProtectionState.ChildPolicyDeployed(ok, child, reason, inventoryBase);
+            protectedNow = WdacPolicyBuilder.DeployStrict(out var reason, out var inventoryBase);
+            ProtectionState.ChildPolicyDeployed(protectedNow, child, reason, inventoryBase);
         }
+        // A sign-in suspended for an update comes back once the strict base holds again.
+        if (protectedNow) AutologonSuspension.Resume();
         if (runtime.WaitForPlanBuild(PlanBuildWait))
             runtime.SweepAfterPolicyArrived();
         ProtectionState.BuildFinished();

@@ -147,7 +147,8 @@ public class BackendTests
             var inventory = new InventoryService(InventoryDir, new NoApps(), new InventoryCatalog(new CatalogDocument(1, "blocked", [])));
             var backend = new BackendClient(() => AgentConfig.Current, Fake, new ServerContact(Dir.File("contact.txt")));
             Pulse = new BackendPulse(() => AgentConfig.Current, backend, () => executor, () => ChildSid, () => Updates,
-                () => new InventoryUploader(inventory, new BackendInventoryClient(() => backend)), new ServerAppPolicyStore(Dir.File("app-policy")));
+                () => new InventoryUploader(inventory, new BackendInventoryClient(() => backend)), () => null,
+                new ServerAppPolicyStore(Dir.File("app-policy")));
         }
 
         public void Snapshot(params string[] apps)
@@ -267,7 +268,7 @@ public class BackendTests
             null, new RecordingActions(), () => DateTimeOffset.UtcNow);
 
         await Assert.ThrowsAsync<DeviceRegistrationNeedsCodeException>(() => backend.AssignedChildAsync(ChildSid, CancellationToken.None));
-        await new BackendPulse(() => AgentConfig.Current, backend, () => executor, () => null, () => null, () => null)
+        await new BackendPulse(() => AgentConfig.Current, backend, () => executor, () => null, () => null, () => null, () => null)
             .PulseAsync(CancellationToken.None);
 
         var cfg = AgentConfig.Current;

@@ -1,8 +1,9 @@
 // Stand-in for the family backend, which is not on this machine: a plain in-memory server for the
 // agent's calls. It opens and approves pairings, hands out queued parent commands with the pulse and
 // keeps their acks, keeps inventory chunks and icons, answers a child's assigned session and claim,
-// carries an app policy, and keeps the remote log entries. Its own plain routes (/stand-in/...) let a
-// person queue a command, approve a pairing, set the app policy and read what arrived.
+// carries an app policy, keeps the remote log entries, and serves a release with its installer. Its
+// own plain routes (/stand-in/...) let a person queue a command, approve a pairing, set the app
+// policy, publish a release and read what arrived.
 // Start it bound to this machine: dotnet run --project stubs/backend -- --urls http://127.0.0.1:5080
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -110,7 +111,34 @@ app.MapPost("/family/mdm/pc/child-claim", (HttpRequest req, JsonObject body) =>
     }
 });
 
+app.MapGet("/family/mdm/pc/release", (HttpRequest req) =>
+{
+    lock (state)
+    {
+        if (DeviceOf(req) is null) return Results.Unauthorized();
+        return state.Release is { } r ? Results.Ok(new { r.Version, r.Mandatory, r.Path, r.Sha256 }) : Results.NoContent();
+    }
+});
+app.MapGet("/family/mdm/pc/releases/{version}/setup.exe", (HttpRequest req, string version) =>
+{
+    lock (state)
+    {
+        if (DeviceOf(req) is null) return Results.Unauthorized();
+        return state.Release is { } r && r.Version == version ? Results.Bytes(r.Installer, "application/octet-stream") : Results.NotFound();
+    }
+});
+
 // ---- the stand-in's own plain routes
+app.MapPost("/stand-in/release", (JsonObject body) =>
+{
+    // The installer is whatever bytes the request names; nothing here is signed.
+    var version = body["version"]?.ToString() ?? "99.0.0";
+    var installer = System.Text.Encoding.UTF8.GetBytes(body["installer"]?.ToString() ?? "stand-in installer " + version);
+    lock (state)
+        state.Release = new Release(version, body["mandatory"]?.GetValue<bool>() ?? false,
+            $"/family/mdm/pc/releases/{version}/setup.exe", Convert.ToHexString(SHA256.HashData(installer)).ToLowerInvariant(), installer);
+    return Results.Ok(new { state.Release.Version, state.Release.Path, state.Release.Sha256 });
+});
 app.MapPost("/stand-in/commands", (JsonObject command) =>
 {
     lock (state)
@@ -147,7 +175,7 @@ app.MapGet("/stand-in/state", () =>
             pairings = state.Pairings.Select(p => new { p.Id, p.Code, p.State, device_id = p.Request["device_id"]?.ToString() }),
             devices = state.Devices.Select(d => new { d.AgentId, d.DeviceId, d.ChildSid, last_heartbeat = d.LastHeartbeat }),
             state.Commands, state.Acks, inventory = state.Inventory, icons = state.Icons.Keys, logs = state.Logs.TakeLast(50),
-            app_policy = state.AppPolicy,
+            app_policy = state.AppPolicy, release = state.Release is { } r ? new { r.Version, r.Path, r.Sha256 } : null,
         });
 });
 
@@ -179,4 +207,7 @@ sealed class Store
     public readonly Dictionary<string, string> Icons = [];
     public readonly List<JsonNode> Logs = [];
     public JsonObject AppPolicy = new() { ["apps"] = new JsonObject() };
+    public Release? Release;
 }
+
+sealed record Release(string Version, bool Mandatory, string Path, string Sha256, byte[] Installer);
