@@ -33,32 +33,17 @@ public class BackendTests
         public JsonNode?[] Bodies(string route) => Requests.Where(r => r.Route == route).Select(r => r.Body).ToArray();
     }
 
+    private static AgentConfig Unpaired => new() { DeviceId = "pc-1", BackendUrls = [Backend] };
+    private static AgentConfig Paired => new() { DeviceId = "pc-1", BackendUrls = [Backend], DeviceAgentId = "agent-1", DeviceSecret = "secret-1" };
+
     private static HttpResponseMessage Json(object body, HttpStatusCode status = HttpStatusCode.OK) =>
         new(status) { Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json") };
-
-    /// <summary>The settings file, moved to the test's folder for its duration.</summary>
-    private sealed class Settings : IDisposable
-    {
-        private readonly string original = AgentConfig.FilePath;
-
-        public Settings(TempDir dir, bool paired)
-        {
-            AgentConfig.FilePath = dir.File("config.json");
-            new AgentConfig
-            {
-                DeviceId = "pc-1", BackendUrls = [Backend],
-                DeviceAgentId = paired ? "agent-1" : null, DeviceSecret = paired ? "secret-1" : null,
-            }.Save();
-        }
-
-        public void Dispose() => AgentConfig.FilePath = original;
-    }
 
     [Fact]
     public async Task A_pairing_approved_by_the_backend_saves_the_credential_and_classifies_the_child()
     {
         using var dir = new TempDir();
-        using var settings = new Settings(dir, paired: false);
+        using var settings = new ConfigFile(dir, Unpaired);
         using var accounts = new MachineFile(Path.Combine(AgentConfig.Dir, "state", "accounts.json"), "[]");
         using var shadow = new MachineFile(Path.Combine(ProtectedStore.StateRoot, "accounts.json"), null);
         var fake = new FakeBackend((route, _) => route switch
@@ -88,36 +73,11 @@ public class BackendTests
         Assert.Equal("pc-1", fake.Bodies("POST /family/mdm/pc-pairing")[0]!["device_id"]!.ToString());
     }
 
-    private sealed class RecordingActions : IDeviceActions
-    {
-        public List<string> Calls { get; } = [];
-        public bool ApplyKiosk(bool on) { Calls.Add("kiosk " + on); return true; }
-        public bool BlockChildSessions(string reason) { Calls.Add("block " + reason); return true; }
-        public void StopApp(string appId) => Calls.Add("stop " + appId);
-        public void AppRulesChanged() => Calls.Add("rules");
-        public Task<bool> ForceUpdateAsync(CancellationToken ct) { Calls.Add("update"); return Task.FromResult(true); }
-    }
-
-    private sealed class AllShelves : IShelfEnforcer
-    {
-        public bool PlanKnown => true;
-        public bool KnowsShelf(string shelfId) => true;
-        public bool ShelfContains(string shelfId, string appId) => true;
-        public bool Apply(IReadOnlyCollection<string> openShelves) => true;
-        public bool LockDown() => true;
-    }
-
-    private sealed class NoApps : IInventorySource
-    {
-        public Task<IReadOnlyList<DiscoveredApp>> ScanAsync(string userSid, CancellationToken cancellationToken) =>
-            Task.FromResult<IReadOnlyList<DiscoveredApp>>([]);
-    }
-
     /// <summary>The pulse with the pieces the start hands it, over the test's folder.</summary>
     private sealed class PulseRig : IDisposable
     {
         public readonly TempDir Dir = new();
-        private readonly Settings settings;
+        private readonly ConfigFile settings;
         public readonly FakeBackend Fake;
         public readonly RecordingActions Actions = new();
         public readonly ChildPolicy Policy;
@@ -130,7 +90,7 @@ public class BackendTests
 
         public PulseRig()
         {
-            settings = new Settings(Dir, paired: true);
+            settings = new ConfigFile(Dir, Paired);
             Fake = new FakeBackend((route, _) => route switch
             {
                 "POST /family/mdm/pc/heartbeat" => Json(new { commands = Commands, app_policy = new { apps = new { chess = "free" } } }),
@@ -138,7 +98,7 @@ public class BackendTests
                 _ => new HttpResponseMessage(HttpStatusCode.NoContent),
             });
             Policy = new ChildPolicy(new FileDevicePolicyStore(Dir.File("policy.json")));
-            Sessions = new StarSessionManager(new AllShelves(), new FileStarSessionStore(Dir.File("sessions.json")), () => new JobObject());
+            Sessions = new StarSessionManager(new AllShelvesOpen(), new FileStarSessionStore(Dir.File("sessions.json")), () => new JobObject());
             Updates = new UpdateGate(new MemoryPendingStore(), () => DateTimeOffset.UtcNow, () => [], () => false, _ => { });
             Updates.InstallRequested = () => Installs++;
             var executor = new CommandExecutor(() => "pc-1", Policy, Sessions, Actions, () => DateTimeOffset.UtcNow,
@@ -259,7 +219,7 @@ public class BackendTests
     public async Task A_refused_credential_becomes_the_previous_pair_and_the_device_pairs_again()
     {
         using var dir = new TempDir();
-        using var settings = new Settings(dir, paired: true);
+        using var settings = new ConfigFile(dir, Paired);
         var fake = new FakeBackend((route, _) => route.StartsWith("GET /family/mdm/pc/child-session", StringComparison.Ordinal)
             ? Json(new { code = "device_agent_code_required" }, HttpStatusCode.Forbidden)
             : new HttpResponseMessage(HttpStatusCode.Unauthorized));

@@ -52,31 +52,23 @@ public class LogAndConfigTests
     public void A_saved_change_is_seen_through_the_config_func()
     {
         using var dir = new TempDir();
-        var original = AgentConfig.FilePath;
-        AgentConfig.FilePath = dir.File("config.json");
-        try
-        {
-            Func<AgentConfig> cfg = () => AgentConfig.Current;
-            Assert.Equal("enforce", cfg().Mode);
-            Assert.False(cfg().HasBackend);
+        using var settings = new ConfigFile(dir);
+        Func<AgentConfig> cfg = () => AgentConfig.Current;
+        Assert.Equal("enforce", cfg().Mode);
+        Assert.False(cfg().HasBackend);
 
-            var changed = cfg();
-            changed.Mode = "record";
-            changed.BackendUrls = ["http://127.0.0.1:5080", "http://family.example"];
-            changed.DeviceAgentId = "agent-1";
-            changed.DeviceSecret = "s3cret";
-            changed.Save();
+        var changed = cfg();
+        changed.Mode = "record";
+        changed.BackendUrls = ["http://127.0.0.1:5080", "http://family.example"];
+        changed.DeviceAgentId = "agent-1";
+        changed.DeviceSecret = "s3cret";
+        changed.Save();
 
-            var seen = cfg();
-            Assert.Equal("record", seen.Mode);
-            Assert.True(seen.HasBackend);
-            Assert.True(seen.HasDeviceCredential);
-            Assert.Contains("\"device_agent_id\"", File.ReadAllText(AgentConfig.FilePath));
-        }
-        finally
-        {
-            AgentConfig.FilePath = original;
-        }
+        var seen = cfg();
+        Assert.Equal("record", seen.Mode);
+        Assert.True(seen.HasBackend);
+        Assert.True(seen.HasDeviceCredential);
+        Assert.Contains("\"device_agent_id\"", File.ReadAllText(AgentConfig.FilePath));
     }
 
     [Fact]

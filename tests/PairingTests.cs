@@ -40,18 +40,9 @@ public class PairingTests
     public void Routes_are_the_configured_pinnable_entry_points_with_the_given_one_first()
     {
         using var dir = new TempDir();
-        var original = AgentConfig.FilePath;
-        AgentConfig.FilePath = dir.File("config.json");
-        try
-        {
-            new AgentConfig { BackendUrls = ["http://127.0.0.1:5080/", "http://plain.example", "http://127.0.0.2:5080"] }.Save();
-            Assert.Equal(["http://127.0.0.1:5080", "http://127.0.0.2:5080"], PairingRoutes.For(AgentConfig.Current));
-            Assert.Equal(["http://127.0.0.2:5080", "http://127.0.0.1:5080"], PairingRoutes.Siblings("http://127.0.0.2:5080"));
-            Assert.Equal(["https://elsewhere.example"], PairingRoutes.Siblings("https://elsewhere.example"));
-        }
-        finally
-        {
-            AgentConfig.FilePath = original;
-        }
+        using var settings = new ConfigFile(dir, new AgentConfig { BackendUrls = ["http://127.0.0.1:5080/", "http://plain.example", "http://127.0.0.2:5080"] });
+        Assert.Equal(["http://127.0.0.1:5080", "http://127.0.0.2:5080"], PairingRoutes.For(AgentConfig.Current));
+        Assert.Equal(["http://127.0.0.2:5080", "http://127.0.0.1:5080"], PairingRoutes.Siblings("http://127.0.0.2:5080"));
+        Assert.Equal(["https://elsewhere.example"], PairingRoutes.Siblings("https://elsewhere.example"));
     }
 }

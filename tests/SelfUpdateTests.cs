@@ -32,7 +32,7 @@ public class SelfUpdateTests
     private sealed class Rig : IDisposable
     {
         public readonly TempDir Dir = new();
-        private readonly string settings = AgentConfig.FilePath;
+        private readonly ConfigFile settings;
         public readonly ReleaseBackend Backend;
         public readonly UpdateGate Gate;
         public readonly SelfUpdate Update;
@@ -42,8 +42,7 @@ public class SelfUpdateTests
 
         public Rig(string version = "99.0.0", string? sha = null, string? signatureRefusal = null)
         {
-            AgentConfig.FilePath = Dir.File("config.json");
-            new AgentConfig { BackendUrls = ["http://127.0.0.1:5080"], DeviceAgentId = "agent-1", DeviceSecret = "s" }.Save();
+            settings = new ConfigFile(Dir, new AgentConfig { BackendUrls = ["http://127.0.0.1:5080"], DeviceAgentId = "agent-1", DeviceSecret = "s" });
             Backend = new ReleaseBackend(version, sha ?? InstallerSha);
             Gate = new UpdateGate(new MemoryPendingStore(), () => DateTimeOffset.UtcNow, () => Children, () => false, _ => { });
             Update = new SelfUpdate(new BackendClient(() => AgentConfig.Current, Backend, new ServerContact(Dir.File("contact.txt"))),
@@ -55,7 +54,7 @@ public class SelfUpdateTests
 
         public void Dispose()
         {
-            AgentConfig.FilePath = settings;
+            settings.Dispose();
             Dir.Dispose();
         }
     }

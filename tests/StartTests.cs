@@ -27,21 +27,6 @@ public class StartTests
         public void Logoff(int sessionId) => LoggedOff.Add(sessionId);
     }
 
-    private sealed class OpenShelves : IShelfEnforcer
-    {
-        public bool PlanKnown => true;
-        public bool KnowsShelf(string shelfId) => true;
-        public bool ShelfContains(string shelfId, string appId) => shelfId == WdacPlanner.FullAccessShelf;
-        public bool Apply(IReadOnlyCollection<string> openShelves) => true;
-        public bool LockDown() => true;
-    }
-
-    private sealed class NoApps : IInventorySource
-    {
-        public Task<IReadOnlyList<DiscoveredApp>> ScanAsync(string userSid, CancellationToken cancellationToken) =>
-            Task.FromResult<IReadOnlyList<DiscoveredApp>>([]);
-    }
-
     private sealed class PipeRig : IDisposable
     {
         public readonly TempDir Dir = new();
@@ -60,7 +45,7 @@ public class StartTests
             File.WriteAllText(Path.Combine(inventoryDir, $"inventory-{ChildSid}.json"), JsonSerializer.Serialize(
                 new InventorySnapshot(1, ChildSid, Now, [App("chess", "free"), App("poker", "blocked")]), InventoryJson.Options));
             var inventory = new InventoryService(inventoryDir, new NoApps(), new InventoryCatalog(new CatalogDocument(1, "blocked", [])));
-            var enforcer = new OpenShelves();
+            var enforcer = new AllShelvesOpen();
             Sessions = new StarSessionManager(enforcer, new FileStarSessionStore(Dir.File("sessions.json")), () => new JobObject());
             Updates = new UpdateGate(new MemoryPendingStore(), () => Now, () => [2], () => false, _ => { });
             var handlers = new ChildPipeHandlers(new ChildPolicy(new FileDevicePolicyStore(Dir.File("policy.json"))), Sessions,
@@ -129,16 +114,6 @@ public class StartTests
         Assert.Equal([2], rig.Host.LoggedOff);
     }
 
-    private sealed class RecordingActions : IDeviceActions
-    {
-        public List<string> Blocked { get; } = [];
-        public bool ApplyKiosk(bool on) => true;
-        public bool BlockChildSessions(string reason) { Blocked.Add(reason); return true; }
-        public void StopApp(string appId) { }
-        public void AppRulesChanged() { }
-        public Task<bool> ForceUpdateAsync(CancellationToken ct) => Task.FromResult(true);
-    }
-
     [Fact]
     public void The_clock_blocks_a_signed_in_child_once_the_time_is_up()
     {
@@ -155,7 +130,7 @@ public class StartTests
         policy.Tick(now.AddSeconds(61), childActive: true);
         Assert.Null(guard.Tick(now.AddSeconds(61), childActive: false));
         Assert.Equal("time_up", guard.Tick(now.AddSeconds(61), childActive: true));
-        Assert.Equal(["time_up"], actions.Blocked);
+        Assert.Equal(["block time_up"], actions.Calls);
         Assert.Null(new ChildSessionGuard(policy, actions, () => false).Tick(now.AddSeconds(61), childActive: true));
     }
 
@@ -166,10 +141,10 @@ public class StartTests
         using var accounts = new MachineFile(Path.Combine(AgentConfig.Dir, "state", "accounts.json"),
             $$"""[{"sid":"{{ChildSid}}","name":"PC\\kid","role":"Child"}]""");
         using var shadow = new MachineFile(Path.Combine(ProtectedStore.StateRoot, "accounts.json"), null);
-        var saved = (AgentConfig.FilePath, WdacPolicyBuilder.ActivateBase, BaseActivator.Canary, TamperGuard.StateFile,
+        using var settings = new ConfigFile(dir);
+        var saved = (WdacPolicyBuilder.ActivateBase, BaseActivator.Canary, TamperGuard.StateFile,
             TamperGuard.MarkerFile, RecoveryEnvironment.Reagentc, RecoveryEnvironment.IsEnabled, RecoveryEnvironment.MarkerPath);
         var runs = new List<string>();
-        AgentConfig.FilePath = dir.File("config.json");
         WdacPolicyBuilder.ActivateBase = new BaseActivator(new CiToolRunner(args =>
         {
             runs.Add(args);
@@ -196,7 +171,7 @@ public class StartTests
         }
         finally
         {
-            (AgentConfig.FilePath, WdacPolicyBuilder.ActivateBase, BaseActivator.Canary, TamperGuard.StateFile,
+            (WdacPolicyBuilder.ActivateBase, BaseActivator.Canary, TamperGuard.StateFile,
                 TamperGuard.MarkerFile, RecoveryEnvironment.Reagentc, RecoveryEnvironment.IsEnabled, RecoveryEnvironment.MarkerPath) = saved;
             ProtectionState.Reset();
         }
@@ -209,10 +184,9 @@ public class StartTests
         using var accounts = new MachineFile(Path.Combine(AgentConfig.Dir, "state", "accounts.json"),
             $$"""[{"sid":"{{ChildSid}}","name":"PC\\kid","role":"Child"}]""");
         using var shadow = new MachineFile(Path.Combine(ProtectedStore.StateRoot, "accounts.json"), null);
-        var saved = (AgentConfig.FilePath, WdacPolicyBuilder.ActivateBase, TamperGuard.StateFile, TamperGuard.MarkerFile);
+        using var settings = new ConfigFile(dir, new AgentConfig { Mode = "record" });
+        var saved = (WdacPolicyBuilder.ActivateBase, TamperGuard.StateFile, TamperGuard.MarkerFile);
         var deployed = 0;
-        AgentConfig.FilePath = dir.File("config.json");
-        new AgentConfig { Mode = "record" }.Save();
         WdacPolicyBuilder.ActivateBase = (_, _) => { deployed++; return BaseActivation.Enforced; };
         (TamperGuard.StateFile, TamperGuard.MarkerFile) = (dir.File("tamper.json"), dir.File("strict-base-deployed"));
         ProtectionState.Reset();
@@ -228,7 +202,7 @@ public class StartTests
         }
         finally
         {
-            (AgentConfig.FilePath, WdacPolicyBuilder.ActivateBase, TamperGuard.StateFile, TamperGuard.MarkerFile) = saved;
+            (WdacPolicyBuilder.ActivateBase, TamperGuard.StateFile, TamperGuard.MarkerFile) = saved;
             ProtectionState.Reset();
         }
     }

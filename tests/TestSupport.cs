@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using ValbeLor.Commands;
+using ValbeLor.Inventory;
 using ValbeLor.Sessions;
 
 // The tests share process-wide state (the log queue, the settings file, the engine switch).
@@ -67,4 +68,45 @@ public sealed class MachineFile : IDisposable
         if (before is null) File.Delete(path);
         else File.WriteAllBytes(path, before);
     }
+}
+
+/// <summary>The agent's settings file, moved into the test's folder (with the given settings, if any) for its duration.</summary>
+public sealed class ConfigFile : IDisposable
+{
+    private readonly string original = AgentConfig.FilePath;
+
+    public ConfigFile(TempDir dir, AgentConfig? settings = null)
+    {
+        AgentConfig.FilePath = dir.File("config.json");
+        settings?.Save();
+    }
+
+    public void Dispose() => AgentConfig.FilePath = original;
+}
+
+/// <summary>Device actions that only say what they were asked.</summary>
+public sealed class RecordingActions : IDeviceActions
+{
+    public List<string> Calls { get; } = [];
+    public bool ApplyKiosk(bool on) { Calls.Add("kiosk " + on); return true; }
+    public bool BlockChildSessions(string reason) { Calls.Add("block " + reason); return true; }
+    public void StopApp(string appId) => Calls.Add("stop " + appId);
+    public void AppRulesChanged() => Calls.Add("rules");
+    public Task<bool> ForceUpdateAsync(CancellationToken ct) { Calls.Add("update"); return Task.FromResult(true); }
+}
+
+/// <summary>An enforcer under which every shelf is known, holds every app and applies.</summary>
+public sealed class AllShelvesOpen : IShelfEnforcer
+{
+    public bool PlanKnown => true;
+    public bool KnowsShelf(string shelfId) => true;
+    public bool ShelfContains(string shelfId, string appId) => true;
+    public bool Apply(IReadOnlyCollection<string> openShelves) => true;
+    public bool LockDown() => true;
+}
+
+public sealed class NoApps : IInventorySource
+{
+    public Task<IReadOnlyList<DiscoveredApp>> ScanAsync(string userSid, CancellationToken cancellationToken) =>
+        Task.FromResult<IReadOnlyList<DiscoveredApp>>([]);
 }
