@@ -84,6 +84,11 @@ public sealed class BackendPulse
             Unpair(e.AgentId);
             return;
         }
+        catch
+        {
+            RemoteLog.PutBack(logs);
+            throw;
+        }
         ProtectionState.TelemetrySent();
 
         var acks = new List<CommandAck>();

@@ -72,11 +72,13 @@ public sealed class ConsolePipe
         {
             try
             {
-                var caller = CallerOf(pipe);
+                PipeCaller? caller = null;
                 using var reader = new StreamReader(pipe);
                 await using var writer = new StreamWriter(pipe) { AutoFlush = true };
                 while (await reader.ReadLineAsync(ct) is { } line)
                 {
+                    // Windows lets the server take the client's identity only once it has read from it.
+                    caller ??= CallerOf(pipe);
                     object? answer;
                     try { answer = await DispatchAsync(line, caller, ct); }
                     catch (Exception e) when (e is not OperationCanceledException)

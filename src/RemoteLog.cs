@@ -47,6 +47,13 @@ public static class RemoteLog
         return taken;
     }
 
+    /// <summary>Entries the backend did not take go back to wait for the next pulse.</summary>
+    public static void PutBack(IReadOnlyList<RemoteLogEntry> entries)
+    {
+        foreach (var entry in entries) pending.Enqueue(entry);
+        while (pending.Count > MaxPending && pending.TryDequeue(out _)) { }
+    }
+
     private static Dictionary<string, object?> Fields((string Key, object? Value) first, (string Key, object? Value) second,
         (string Key, object? Value)[] more)
     {

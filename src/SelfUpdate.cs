@@ -72,17 +72,17 @@ public sealed class SelfUpdate
     }
 
     /// <summary>The gate's release; the install runs off the caller's thread, one at a time.</summary>
-    public void Install() => _ = Task.Run(InstallAsync);
+    public void Install() => _ = Task.Run(InstallNow);
 
-    internal Task InstallAsync()
+    internal void InstallNow()
     {
-        if (Interlocked.Exchange(ref installing, 1) == 1) return Task.CompletedTask;
+        if (Interlocked.Exchange(ref installing, 1) == 1) return;
         try
         {
             if (gate.Pending is not { Staged: true } pending)
             {
                 RemoteLog.Info("update", "install released with nothing staged — nothing to run");
-                return Task.CompletedTask;
+                return;
             }
             var installer = InstallerPath(pending.Version);
             // The staged file is checked again: it must still be the one that was verified.
@@ -90,15 +90,15 @@ public sealed class SelfUpdate
             {
                 gate.MarkStaged(pending.Version, false);
                 RemoteLog.Error("update", "staged update refused at install", new { pending.Version, reason = refusal });
-                return Task.CompletedTask;
+                return;
             }
             // A sign-in that could not be suspended, or a base that could not be released, holds the install.
-            if (!AutologonSuspension.Suspend()) return Task.CompletedTask;
+            if (!AutologonSuspension.Suspend()) return;
             if (!releaseStrict())
             {
                 RemoteLog.Error("update", "strict base not released — install held", new { pending.Version });
                 AutologonSuspension.Resume();
-                return Task.CompletedTask;
+                return;
             }
             RemoteLog.Info("update", "installing the update", new { pending.Version });
             var (exit, _, error) = run(installer, "/quiet", InstallTimeout);
@@ -106,12 +106,11 @@ public sealed class SelfUpdate
             {
                 gate.Clear();
                 RemoteLog.Info("update", "update installed", new { pending.Version });
-                return Task.CompletedTask;
+                return;
             }
             // The agent stays on this version: its protection goes back at once.
             RemoteLog.Error("update", "installer failed — protection restored", new { pending.Version, exit, error });
             if (WdacPolicyBuilder.DeployStrict()) AutologonSuspension.Resume();
-            return Task.CompletedTask;
         }
         finally { Volatile.Write(ref installing, 0); }
     }

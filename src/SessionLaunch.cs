@@ -127,7 +127,7 @@ public static class SessionLaunch
             var sid = (SecurityIdentifier)new NTAccount(account).Translate(typeof(SecurityIdentifier));
             return (account, sid.Value);
         }
-        catch (Exception e) when (e is IdentityNotMappedException or SystemException)
+        catch (SystemException)
         {
             return null;
         }

@@ -137,7 +137,7 @@ public class SelfUpdateTests
         try
         {
             await rig.Update.CheckNowAsync(CancellationToken.None);
-            await rig.Update.InstallAsync();
+            rig.Update.InstallNow();
 
             Assert.Empty(rig.Steps);
             Assert.True(rig.Gate.Pending!.Staged);

@@ -141,6 +141,8 @@ public class StartTests
         using var accounts = new MachineFile(Path.Combine(AgentConfig.Dir, "state", "accounts.json"),
             $$"""[{"sid":"{{ChildSid}}","name":"PC\\kid","role":"Child"}]""");
         using var shadow = new MachineFile(Path.Combine(ProtectedStore.StateRoot, "accounts.json"), null);
+        // Without a shelved active base, the base built from this install is the one deployed.
+        using var activeBase = new MachineFile(WdacShelfService.DefaultActiveBaseCip + ".sha256", null);
         using var settings = new ConfigFile(dir);
         var saved = (WdacPolicyBuilder.ActivateBase, BaseActivator.Canary, TamperGuard.StateFile,
             TamperGuard.MarkerFile, RecoveryEnvironment.Reagentc, RecoveryEnvironment.IsEnabled, RecoveryEnvironment.MarkerPath);

@@ -48,7 +48,7 @@ public sealed class FakeProcessTable(params RunningProcess[] processes) : IProce
     }
 }
 
-/// <summary>A machine-wide file the test writes, put back as it was afterwards.</summary>
+/// <summary>A machine-wide file the test writes (or removes, given no content), put back as it was afterwards.</summary>
 public sealed class MachineFile : IDisposable
 {
     private readonly string path;
@@ -58,7 +58,11 @@ public sealed class MachineFile : IDisposable
     {
         this.path = path;
         before = File.Exists(path) ? File.ReadAllBytes(path) : null;
-        if (content is null) return;
+        if (content is null)
+        {
+            File.Delete(path);
+            return;
+        }
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         File.WriteAllText(path, content);
     }
