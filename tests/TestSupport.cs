@@ -60,7 +60,7 @@ public sealed class MachineFile : IDisposable
         before = File.Exists(path) ? File.ReadAllBytes(path) : null;
         if (content is null)
         {
-            File.Delete(path);
+            if (File.Exists(path)) File.Delete(path);
             return;
         }
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
@@ -69,8 +69,8 @@ public sealed class MachineFile : IDisposable
 
     public void Dispose()
     {
-        if (before is null) File.Delete(path);
-        else File.WriteAllBytes(path, before);
+        if (before is not null) File.WriteAllBytes(path, before);
+        else if (File.Exists(path)) File.Delete(path);
     }
 }
 
