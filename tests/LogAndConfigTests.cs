@@ -6,34 +6,38 @@ public class LogAndConfigTests
 {
     private static string DataOf(RemoteLogEntry entry) => entry.Data?.GetRawText() ?? "null";
 
+    /// <summary>What this test logged, apart from what other parts log meanwhile.</summary>
+    private static RemoteLogEntry[] Taken(string tag) => RemoteLog.TakePending().Where(e => e.Tag == tag).ToArray();
+
     [Fact]
     public void RemoteLog_binds_every_call_shape_to_one_entry_each()
     {
-        RemoteLog.TakePending();
-        RemoteLog.Info("t", "anonymous", new { a = 1 });
-        RemoteLog.Warn("t", "pairs", ("a", 1), ("b", "x"));
-        RemoteLog.Error("t", "dictionary", new() { ["a"] = 1 });
-        RemoteLog.Info("t", "one pair", ("a", 1));
+        var tag = "test-" + Guid.NewGuid().ToString("N");
+        RemoteLog.Info(tag, "anonymous", new { a = 1 });
+        RemoteLog.Warn(tag, "pairs", ("a", 1), ("b", "x"));
+        RemoteLog.Error(tag, "dictionary", new() { ["a"] = 1 });
+        RemoteLog.Info(tag, "one pair", ("a", 1));
         Action<string, string, object> warn = RemoteLog.Warn;
-        warn("t", "delegate", new { c = 2 });
-        RemoteLog.Info("t", "no data");
+        warn(tag, "delegate", new { c = 2 });
+        RemoteLog.Info(tag, "no data");
 
-        var entries = RemoteLog.TakePending();
+        var entries = Taken(tag);
         Assert.Equal(["anonymous", "pairs", "dictionary", "one pair", "delegate", "no data"], entries.Select(e => e.Message));
         Assert.Equal(["info", "warn", "error", "info", "warn", "info"], entries.Select(e => e.Level));
         Assert.Equal(["{\"a\":1}", "{\"a\":1,\"b\":\"x\"}", "{\"a\":1}", "{\"a\":1}", "{\"c\":2}", "null"], entries.Select(DataOf));
-        Assert.Empty(RemoteLog.TakePending());
+        Assert.Empty(Taken(tag));
     }
 
     [Fact]
     public void RemoteLog_keeps_only_the_newest_entries_for_the_backend()
     {
-        RemoteLog.TakePending();
-        for (var i = 0; i < RemoteLog.MaxPending + 10; i++) RemoteLog.Info("t", "n" + i);
+        var tag = "test-" + Guid.NewGuid().ToString("N");
+        for (var i = 0; i < RemoteLog.MaxPending + 10; i++) RemoteLog.Info(tag, "n" + i);
 
-        var entries = RemoteLog.TakePending();
-        Assert.Equal(RemoteLog.MaxPending, entries.Count);
-        Assert.Equal("n10", entries[0].Message);
+        var entries = Taken(tag);
+        Assert.InRange(entries.Length, RemoteLog.MaxPending - 20, RemoteLog.MaxPending);
+        Assert.Equal("n" + (RemoteLog.MaxPending + 10 - entries.Length), entries[0].Message);
+        Assert.Equal("n" + (RemoteLog.MaxPending + 9), entries[^1].Message);
     }
 
     [Theory]
