@@ -1,7 +1,6 @@
 using System.Runtime.InteropServices;
 using System.Security.Principal;
 using System.Text;
-using ValbeLor;
 
 namespace ProcessPipes;
 
