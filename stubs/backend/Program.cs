@@ -78,7 +78,11 @@ app.MapPost("/family/mdm/pc/inventory", (HttpRequest req, JsonObject chunk) =>
         state.Inventory.Add(chunk);
         var missing = (chunk["apps"]?.AsArray() ?? []).Select(a => a?["icon_sha256"]?.ToString())
             .Where(s => s is { Length: > 0 } && !state.Icons.ContainsKey(s)).Distinct().ToArray();
-        return Results.Ok(new { missing_icons = missing, children = device.ChildSid is null ? 0 : 1, skipped = 0, need_full = false });
+        // A delta applies only over a full list this device sent; without one the stand-in asks for it.
+        device.HasFullList |= chunk["kind"]?.ToString() == "full";
+        var children = device.ChildSid is null ? 0 : 1;
+        // The device's child takes every list the stand-in holds in full; none is skipped.
+        return Results.Ok(new { missing_icons = missing, children, skipped = 0, need_full = !device.HasFullList });
     }
 });
 app.MapPut("/family/mdm/pc/inventory/icons/{sha}", (HttpRequest req, string sha, JsonObject body) =>
@@ -143,7 +147,8 @@ app.MapPost("/stand-in/commands", (JsonObject command) =>
 {
     lock (state)
     {
-        command["id"] ??= "cmd-" + (state.Commands.Count + 1);
+        // Ids never repeat across restarts: the agent keeps its acks by id.
+        command["id"] ??= "cmd-" + Guid.NewGuid().ToString("N");
         command["issued_at"] ??= DateTimeOffset.UtcNow.ToString("O");
         state.Commands.Add(command);
         return Results.Ok(command);
@@ -195,6 +200,7 @@ sealed class Device
     public string AgentId = "", Secret = "";
     public string? DeviceId, ChildSid, ChildToken;
     public JsonObject? LastHeartbeat;
+    public bool HasFullList;
 }
 
 sealed class Store
