@@ -56,7 +56,12 @@ public sealed class SelfUpdate
             if (!forced && now - lastCheck < CheckEvery) return;
             lastCheck = now;
             var release = await backend.LatestReleaseAsync(ct);
-            if (release is null || !IsNewer(release.Version)) return;
+            // Nothing newer is offered: the update shipped (this agent is it) or left the cloud.
+            if (release is null || !IsNewer(release.Version))
+            {
+                gate.Clear();
+                return;
+            }
             gate.Offer(release.Version, release.Mandatory, release.Path, release.Sha256);
             if (gate.Pending is { Staged: true } staged && staged.Version == release.Version) return;
 

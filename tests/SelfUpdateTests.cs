@@ -14,16 +14,20 @@ public class SelfUpdateTests
 
     private sealed class ReleaseBackend(string version, string sha) : HttpMessageHandler
     {
-        public int Downloads;
+        public string Version = version;
+        public int Checks, Downloads;
 
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
         {
             var path = request.RequestUri!.AbsolutePath;
             if (path == "/family/mdm/pc/release")
+            {
+                Checks++;
                 return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK)
                 {
-                    Content = new StringContent(JsonSerializer.Serialize(new { version, mandatory = false, path = "/releases/setup.exe", sha256 = sha })),
+                    Content = new StringContent(JsonSerializer.Serialize(new { version = Version, mandatory = false, path = "/releases/setup.exe", sha256 = sha })),
                 });
+            }
             Downloads++;
             return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(Installer) });
         }
@@ -40,10 +44,10 @@ public class SelfUpdateTests
         public List<int> Children = [];
         public int InstallerExit;
 
-        public Rig(string version = "99.0.0", string? sha = null, string? signatureRefusal = null)
+        public Rig(string? sha = null, string? signatureRefusal = null)
         {
             settings = new ConfigFile(Dir, new AgentConfig { BackendUrls = ["http://127.0.0.1:5080"], DeviceAgentId = "agent-1", DeviceSecret = "s" });
-            Backend = new ReleaseBackend(version, sha ?? InstallerSha);
+            Backend = new ReleaseBackend("99.0.0", sha ?? InstallerSha);
             Gate = new UpdateGate(new MemoryPendingStore(), () => DateTimeOffset.UtcNow, () => Children, () => false, _ => { });
             Update = new SelfUpdate(new BackendClient(() => AgentConfig.Current, Backend, new ServerContact(Dir.File("contact.txt"))),
                 Gate, Dir.File("updates"), _ => signatureRefusal,
@@ -68,9 +72,15 @@ public class SelfUpdateTests
             Assert.True(await actions.ForceUpdateAsync(CancellationToken.None));
             Assert.Equal(("99.0.0", "/releases/setup.exe", true), (rig.Gate.Pending!.Version, rig.Gate.Pending.ExePath, rig.Gate.Pending.Staged));
             Assert.Equal(Installer, File.ReadAllBytes(rig.Dir.File("updates/setup-99.0.0.exe")));
-            // A staged version is not downloaded again, and the pulse's own check waits its hour.
+            // The pulse's own check waits its hour, and a staged version is not downloaded again.
             await rig.Update.CheckAsync(forced: false, CancellationToken.None);
+            Assert.Equal(1, rig.Backend.Checks);
             await rig.Update.CheckNowAsync(CancellationToken.None);
+            Assert.Equal((2, 1), (rig.Backend.Checks, rig.Backend.Downloads));
+            // Once nothing newer is offered (the installed agent is that version), the gate lets it go.
+            rig.Backend.Version = "0.9.0";
+            await rig.Update.CheckNowAsync(CancellationToken.None);
+            Assert.Null(rig.Gate.Pending);
             Assert.Equal(1, rig.Backend.Downloads);
         }
         using (var rig = new Rig(signatureRefusal: "not a Windows host"))
@@ -82,12 +92,6 @@ public class SelfUpdateTests
         {
             await rig.Update.CheckNowAsync(CancellationToken.None);
             Assert.False(rig.Gate.Pending!.Staged);
-        }
-        using (var rig = new Rig(version: "0.9.0"))
-        {
-            await rig.Update.CheckNowAsync(CancellationToken.None);
-            Assert.Null(rig.Gate.Pending);
-            Assert.Equal(0, rig.Backend.Downloads);
         }
     }
 
