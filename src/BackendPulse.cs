@@ -9,8 +9,8 @@ namespace ValbeLor;
 /// The device's pulse to its backend, every <see cref="Period"/> and at once when woken: the
 /// heartbeat carries the protection state, the update gate, the WDAC build report and the log
 /// entries waiting; the parent's commands in its answer run through the executor and their acks
-/// go back; the app policy in it is kept for the child; then the update check and the inventory
-/// uploader run.
+/// go back; the app policy in it is kept for the child, and a changed one rebuilds the plan; then the
+/// update check and the inventory uploader run. Each pulse also publishes the public status.
 /// </summary>
 public sealed class BackendPulse
 {
@@ -24,11 +24,12 @@ public sealed class BackendPulse
     private readonly Func<InventoryUploader?> uploader;
     private readonly Func<SelfUpdate?> selfUpdate;
     private readonly ServerAppPolicyStore appPolicies;
+    private readonly Action rebuildPlan;
     private readonly SemaphoreSlim wake = new(0, 1);
 
     public BackendPulse(Func<AgentConfig> cfg, BackendClient backend, Func<CommandExecutor?> executor,
         Func<string?> childSid, Func<UpdateGate?> updates, Func<InventoryUploader?> uploader, Func<SelfUpdate?> selfUpdate,
-        ServerAppPolicyStore? appPolicies = null)
+        ServerAppPolicyStore? appPolicies = null, Action? rebuildPlan = null)
     {
         this.cfg = cfg;
         this.backend = backend;
@@ -38,6 +39,7 @@ public sealed class BackendPulse
         this.uploader = uploader;
         this.selfUpdate = selfUpdate;
         this.appPolicies = appPolicies ?? ServerAppPolicyStore.Default;
+        this.rebuildPlan = rebuildPlan ?? (() => { });
     }
 
     /// <summary>The "wake" signal: the next pulse goes now. Wakes before it runs collapse into one.</summary>
@@ -62,6 +64,7 @@ public sealed class BackendPulse
     internal async Task PulseAsync(CancellationToken ct)
     {
         var config = cfg();
+        PublicStatus.Publish(config);
         if (!config.HasDeviceCredential || executor() is not { } run) return;
         var logs = RemoteLog.TakePending();
         var (state, error) = ProtectionState.Telemetry;
@@ -99,7 +102,10 @@ public sealed class BackendPulse
 
         if (answer.AppPolicy is { } policy && childSid() is { } sid)
         {
-            try { appPolicies.Save(sid, policy); }
+            try
+            {
+                if (appPolicies.Save(sid, policy)) rebuildPlan();
+            }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException)
             {
                 RemoteLog.Warn("app_policy", "app policy not kept", new { error = e.Message });

@@ -58,7 +58,8 @@ internal sealed class AgentService : BackgroundService
     private void StartBackend(CancellationToken stop)
     {
         backend = new BackendClient(cfg);
-        pulse = new BackendPulse(cfg, backend, () => runtime?.Executor, () => runtime?.ActiveChildSid, () => updates, () => uploader, () => selfUpdate);
+        pulse = new BackendPulse(cfg, backend, () => runtime?.Executor, () => runtime?.ActiveChildSid, () => updates, () => uploader, () => selfUpdate,
+            rebuildPlan: () => runtime?.RebuildPlan());
         var store = new PairingStore();
         pairing = new PcPairingService(new HttpPairingTransport(), store, cfg,
             needed: () => !cfg().HasDeviceCredential,
@@ -84,8 +85,7 @@ internal sealed class AgentService : BackgroundService
         runtime.Pipe.ClaimChild = backend.ClaimChildAsync;
         uploader = new InventoryUploader(runtime.Inventory, new BackendInventoryClient(() => backend));
         runtime.Start();
-        var block = new WindowsDeviceActions(cfg, new ChildProcessTracker(), _ => null, () => { }, _ => Task.CompletedTask);
-        TamperGuard.LockChild = reason => block.BlockChildSessions(reason);
+        TamperGuard.LockChild = reason => runtime.Actions.BlockChildSessions(reason);
         RemoteLog.Info("agent", "enforcement started", new { mode = cfg().Mode, child = runtime.ActiveChildSid is not null });
     }
 

@@ -85,15 +85,16 @@ public class BackendTests
         public readonly UpdateGate Updates;
         public readonly BackendPulse Pulse;
         public readonly string InventoryDir;
-        public int Installs;
+        public int Installs, Rebuilds;
         public JsonArray Commands = [];
+        public object AppPolicy = new { apps = new { chess = "free" } };
 
         public PulseRig()
         {
             settings = new ConfigFile(Dir, Paired);
             Fake = new FakeBackend((route, _) => route switch
             {
-                "POST /family/mdm/pc/heartbeat" => Json(new { commands = Commands, app_policy = new { apps = new { chess = "free" } } }),
+                "POST /family/mdm/pc/heartbeat" => Json(new { commands = Commands, app_policy = AppPolicy }),
                 "POST /family/mdm/pc/inventory" => Json(new { missing_icons = Array.Empty<string>(), children = 1 }),
                 _ => new HttpResponseMessage(HttpStatusCode.NoContent),
             });
@@ -108,7 +109,7 @@ public class BackendTests
             var backend = new BackendClient(() => AgentConfig.Current, Fake, new ServerContact(Dir.File("contact.txt")));
             Pulse = new BackendPulse(() => AgentConfig.Current, backend, () => executor, () => ChildSid, () => Updates,
                 () => new InventoryUploader(inventory, new BackendInventoryClient(() => backend)), () => null,
-                new ServerAppPolicyStore(Dir.File("app-policy")));
+                new ServerAppPolicyStore(Dir.File("app-policy")), () => Rebuilds++);
         }
 
         public void Snapshot(params string[] apps)
@@ -174,6 +175,20 @@ public class BackendTests
         Assert.Equal(2, rig.Sessions.Active.Count(s => s.ShelfId == WdacPlanner.FullAccessShelf));
         Assert.Equal(1, rig.Installs);
         Assert.Equal("free", new ServerAppPolicyStore(rig.Dir.File("app-policy")).Load(ChildSid)!.Apps["chess"]);
+    }
+
+    [Fact]
+    public async Task A_changed_app_policy_rebuilds_the_plan_and_the_same_one_does_not()
+    {
+        using var rig = new PulseRig();
+        await rig.Pulse.PulseAsync(CancellationToken.None);
+        await rig.Pulse.PulseAsync(CancellationToken.None);
+        Assert.Equal(1, rig.Rebuilds);
+
+        rig.AppPolicy = new { apps = new { chess = "blocked" } };
+        await rig.Pulse.PulseAsync(CancellationToken.None);
+        Assert.Equal(2, rig.Rebuilds);
+        Assert.Equal("blocked", new ServerAppPolicyStore(rig.Dir.File("app-policy")).Load(ChildSid)!.Apps["chess"]);
     }
 
     [Fact]

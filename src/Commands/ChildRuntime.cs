@@ -87,7 +87,7 @@ public sealed class ChildRuntime
             ServerPolicy = ServerAppPolicyStore.Default.Load,
         };
 
-        var actions = new WindowsDeviceActions(
+        var actions = Actions = new WindowsDeviceActions(
             cfg, tracker, executablePathOf: ExecutablePathOf, RebuildPlan, forceUpdate);
 
         Executor = new CommandExecutor(
@@ -148,6 +148,8 @@ public sealed class ChildRuntime
     }
 
     public ChildPolicy Policy { get; }
+    /// <summary>The device actions of the commands and the clock's guard; they stop the apps the pipe launched.</summary>
+    public WindowsDeviceActions Actions { get; }
     public StarSessionManager Sessions { get; }
     public CommandExecutor Executor { get; }
     public ChildPipeHandlers Pipe { get; }

@@ -31,13 +31,17 @@ public sealed partial class ServerAppPolicyStore
         }
     }
 
-    public void Save(string sid, ServerAppPolicy policy)
+    /// <summary>Keeps the child's policy; false when it is the one kept already, which is not written again.</summary>
+    public bool Save(string sid, ServerAppPolicy policy)
     {
         var path = PathOf(sid) ?? throw new ArgumentException("A Windows user SID is required.", nameof(sid));
+        var json = JsonSerializer.Serialize(policy, InventoryJson.Options);
+        if (ProtectedStore.IsTrusted(path) && File.ReadAllText(path) == json) return false;
         ProtectedStore.EnsureDirectory(dir);
         var tmp = path + ".tmp";
-        File.WriteAllText(tmp, JsonSerializer.Serialize(policy, InventoryJson.Options));
+        File.WriteAllText(tmp, json);
         File.Move(tmp, path, overwrite: true);
+        return true;
     }
 
     private string? PathOf(string sid) =>
