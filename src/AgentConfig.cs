@@ -91,7 +91,8 @@ public sealed class AgentConfig
     {
         lock (Sync)
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(FilePath))!);
+            // The folder takes the protected store's access rules: the file holds the device secret.
+            Wdac.ProtectedStore.EnsureDirectory(Path.GetDirectoryName(Path.GetFullPath(FilePath))!);
             var tmp = FilePath + ".tmp";
             File.WriteAllText(tmp, JsonSerializer.Serialize(this, Json));
             File.Move(tmp, FilePath, overwrite: true);
