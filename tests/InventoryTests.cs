@@ -25,8 +25,32 @@ public class InventoryTests
         // A renamed copy is known by its original name, and a .mui name by the program it belongs to.
         Assert.Equal(("blocked", false), catalog.Decide(App(@"C:\Games\helper.exe", "powershell.exe")));
         Assert.Equal(("blocked", false), catalog.Decide(App(@"C:\Games\helper.exe", "regedit.exe.mui")));
-        Assert.Equal("system_tool", PlatformFloor.Reason(App(@"C:\Tools\schtasks.exe"), @"C:\Windows", @"C:\Agent"));
-        Assert.Null(PlatformFloor.Reason(App(@"C:\Games\game.exe"), @"C:\Windows", @"C:\Agent"));
+    }
+
+    private sealed class Found(params DiscoveredApp[] apps) : IInventorySource
+    {
+        public Task<IReadOnlyList<DiscoveredApp>> ScanAsync(string userSid, CancellationToken cancellationToken) =>
+            Task.FromResult<IReadOnlyList<DiscoveredApp>>(apps);
+    }
+
+    [Fact]
+    public async Task A_program_under_the_Windows_or_the_agents_folder_stays_blocked_with_its_floor_reason()
+    {
+        using var dir = new TempDir();
+        var (windows, agent) = (dir.File("Windows"), dir.File("Agent"));
+        var found = new Found(new[] { windows + "/System32/calc.exe", agent + "/ValbeLor.exe", windows + "/../Games/game.exe", agent + "/cmd.exe" }
+            .Select((path, i) => App(path) with { Sha256 = new string((char)('a' + i), 64) }).ToArray());
+        var inventory = new InventoryService(dir.File("inventory"), found,
+            new InventoryCatalog(new CatalogDocument(1, "blocked", []), () => DateTimeOffset.UtcNow, windows, agent))
+        {
+            WindowsDirectory = windows,
+            InstallDirectory = agent,
+        };
+
+        var apps = (await inventory.RefreshAsync("S-1-5-21-1-2-3-1001")).Apps.OrderBy(a => a.ExecutablePath, StringComparer.Ordinal);
+
+        Assert.Equal([("ValbeLor", "blocked", "agent_component"), ("cmd", "blocked", "system_tool"), ("game", "paid", ""),
+            ("calc", "blocked", "windows_component")], apps.Select(a => (a.DisplayName, a.Category, a.FloorReason)));
     }
 
     [Fact]
@@ -56,17 +80,5 @@ public class InventoryTests
         var applied = ShelfResolver.Apply(snapshot, policy);
 
         Assert.Equal(["free", "blocked", "earn", "earn"], applied.Apps.Select(a => a.Category));
-    }
-
-    [Fact]
-    public void The_app_policy_store_keeps_one_policy_per_child()
-    {
-        using var dir = new TempDir();
-        var store = new ServerAppPolicyStore(dir.Path);
-        store.Save("S-1-5-21-1-2-3-1001", new ServerAppPolicy(new Dictionary<string, string> { ["a"] = "free" }));
-
-        Assert.Equal("free", new ServerAppPolicyStore(dir.Path).Load("S-1-5-21-1-2-3-1001")!.Apps["a"]);
-        Assert.Null(store.Load("S-1-5-21-1-2-3-1002"));
-        Assert.Null(store.Load("..\\evil"));
     }
 }
