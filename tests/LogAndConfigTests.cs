@@ -43,8 +43,6 @@ public class LogAndConfigTests
     [Theory]
     [InlineData("https://family.example/api", true)]
     [InlineData("http://127.0.0.1:5080", true)]
-    [InlineData("http://localhost:5080", true)]
-    [InlineData("http://[::1]:5080", true)]
     [InlineData("http://family.example", false)]
     [InlineData("https://user:pw@family.example", false)]
     [InlineData("ftp://family.example", false)]

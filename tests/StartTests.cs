@@ -66,6 +66,19 @@ public class StartTests
 
     private static string Text(JsonElement e, string name) => e.GetProperty(name).ToString();
 
+    /// <summary>The policy files the protection pass builds in the protected wdac folder, put back afterwards.</summary>
+    private sealed class BuiltPolicy : IDisposable
+    {
+        private readonly MachineFile[] files =
+            [.. new[] { "ralvidor-enforcement.cip", "ralvidor-enforcement.cip.sha256", "wdac-build-stamp.txt", "wdac-policy-id.txt" }
+                .Select(name => new MachineFile(Path.Combine(ProtectedStore.Root, name), null))];
+
+        public void Dispose()
+        {
+            foreach (var file in files) file.Dispose();
+        }
+    }
+
     [Fact]
     public async Task The_pipe_answers_ping_and_session_state_and_refuses_child_commands_to_an_unprivileged_caller()
     {
@@ -143,6 +156,7 @@ public class StartTests
         using var shadow = new MachineFile(Path.Combine(ProtectedStore.StateRoot, "accounts.json"), null);
         // Without a shelved active base, the base built from this install is the one deployed.
         using var activeBase = new MachineFile(WdacShelfService.DefaultActiveBaseCip + ".sha256", null);
+        using var built = new BuiltPolicy();
         using var settings = new ConfigFile(dir);
         var saved = (WdacPolicyBuilder.ActivateBase, BaseActivator.Canary, TamperGuard.StateFile,
             TamperGuard.MarkerFile, RecoveryEnvironment.Reagentc, RecoveryEnvironment.IsEnabled, RecoveryEnvironment.MarkerPath);
@@ -187,6 +201,7 @@ public class StartTests
             $$"""[{"sid":"{{ChildSid}}","name":"PC\\kid","role":"Child"}]""");
         using var shadow = new MachineFile(Path.Combine(ProtectedStore.StateRoot, "accounts.json"), null);
         using var settings = new ConfigFile(dir, new AgentConfig { Mode = "record" });
+        using var built = new BuiltPolicy();
         var saved = (WdacPolicyBuilder.ActivateBase, TamperGuard.StateFile, TamperGuard.MarkerFile);
         var deployed = 0;
         WdacPolicyBuilder.ActivateBase = (_, _) => { deployed++; return BaseActivation.Enforced; };
