@@ -34,6 +34,7 @@ public class StartTests
         public readonly FakeHost Host = new();
         public readonly StarSessionManager Sessions;
         public readonly UpdateGate Updates;
+        public readonly ChildPolicy Policy;
         public readonly ConsolePipe Pipe;
 
         public PipeRig()
@@ -48,7 +49,8 @@ public class StartTests
             var enforcer = new AllShelvesOpen();
             Sessions = new StarSessionManager(enforcer, new FileStarSessionStore(Dir.File("sessions.json")), () => new JobObject());
             Updates = new UpdateGate(new MemoryPendingStore(), () => Now, () => [2], () => false, _ => { });
-            var handlers = new ChildPipeHandlers(new ChildPolicy(new FileDevicePolicyStore(Dir.File("policy.json"))), Sessions,
+            Policy = new ChildPolicy(new FileDevicePolicyStore(Dir.File("policy.json")));
+            var handlers = new ChildPipeHandlers(Policy, Sessions,
                 enforcer, inventory, inventoryDir, new ChildProcessTracker(), () => { }, () => { }, () => Now, Host)
             {
                 Updates = Updates,
@@ -107,6 +109,8 @@ public class StartTests
         Assert.Equal(["\"/opt/games/chess\""], rig.Host.Launched);
         Assert.Equal("blocked", Text(await rig.Send(child, """{"cmd":"launch_app","id":"poker"}"""), "error"));
         Assert.Equal("unknown_app", Text(await rig.Send(child, """{"cmd":"launch_app","id":"other"}"""), "error"));
+        rig.Policy.SetOverride("chess", new AppOverride(false, null, "cmd-1"));
+        Assert.Equal("closed_by_parent", Text(await rig.Send(child, """{"cmd":"launch_app","id":"chess"}"""), "error"));
 
         var state = await rig.Send(child, """{"cmd":"session_state"}""");
         Assert.Equal(("child", "False"), (Text(state, "account"), Text(state, "session_active")));

@@ -248,7 +248,10 @@ public sealed partial class ChildPipeHandlers
         if (app is null) return new { ok = false, error = "unknown_app" };
 
         // Re-evaluated at launch time instead of relying on the answer list_apps gave earlier.
-        var access = Evaluate(app, clock());
+        // A parental close overrides whatever the policy would otherwise allow, as in list_apps.
+        var now = clock();
+        var access = policy.ClosedByParent(app, now) ? new AppAccess(false, "closed_by_parent")
+                                                     : Evaluate(app, now);
         if (!access.Allowed)
         {
             RemoteLog.Info("launcher", "launch refused", new { id, reason = access.Reason });
@@ -369,7 +372,7 @@ public sealed partial class ChildPipeHandlers
             lock_screen = view.Locked,
             time_up = view.TimeUp,
 
-            daily_minutes_remaining = view.DailyLimitMinutes,
+            daily_minutes_remaining = view.RemainingSeconds is double left ? (int)Math.Ceiling(left / 60.0) : (int?)null,
             used_today_sec = (int)view.UsedSeconds,
             daily_seconds_remaining = view.RemainingSeconds is double r ? (int)r : (int?)null,
 
