@@ -104,4 +104,24 @@ public class WdacTests
         Assert.Equal(CiToolOutput.NormalizeId(WdacPlanner.BasePolicyId), CipFormat.ReadBackPolicyId(cip));
         Assert.Equal("package", compiler.LastOutcome!.Engine);
     }
+
+    [Fact]
+    public void A_pinned_path_is_checked_where_it_resolves()
+    {
+        var spec = new WdacPolicySpec("supplemental", WdacPlanner.SupplementalPolicyId("games"), WdacPlanner.BasePolicyId,
+            "RALVIDOR games", "games", [new WdacRule("chess", "Hash", @"C:\Games\chess.exe", null!),
+                new WdacRule("game", WdacPlanner.PinnedPathLevel, @"C:\Program Files\..\Users\kid\game.exe", null!)], []);
+        var (_, report) = WdacPolicyXml.Build(spec, new WdacPolicyInputs(@"C:\Program Files\RALVIDOR", null!, [],
+            path => new WdacFileFacts(path, null, null, new string('a', 64), null, null, []), _ => []));
+
+        Assert.Equal(1, report.AllowRules);
+        Assert.Contains("skip game: pinned path is user-writable", report.Notes);
+    }
+
+    [Fact]
+    public void CiTool_listing_an_empty_JSON_list_is_no_policy_and_other_JSON_is_no_list()
+    {
+        Assert.Empty(CiToolOutput.Parse("[]")!);
+        Assert.Null(CiToolOutput.Parse("{}"));
+    }
 }

@@ -56,7 +56,9 @@ public static class WritableLocation
         if (!OperatingSystem.IsWindows()) return true;
         try
         {
-            // Refuse when the path is in no safe root at all.
+            // Refuse when the path is in no safe root at all. The root is matched on the resolved
+            // path, so ".." segments cannot carry a path out of its root.
+            if (Path.IsPathFullyQualified(path)) path = Path.GetFullPath(path);
             var root = SafeRoots().FirstOrDefault(r => path.StartsWith(r, StringComparison.OrdinalIgnoreCase));
             if (root == null) return true;
             // Under a safe root there is something to check, and "I could not look" still means

@@ -35,9 +35,19 @@ public static class CiToolOutput
             deployed = ParsePolicies(text);
         }
 
-        // Zero recognised entries returns null, including a well-formed empty JSON array. Only
-        // blank text reaches callers as an empty list.
-        return deployed.Count == 0 ? null : deployed; // nothing we recognise
+        // Zero recognised entries returns null. Only blank text and a well-formed JSON list with no
+        // entries at all reach callers as an empty list.
+        return deployed.Count == 0 && !IsEmptyJsonList(begins) ? null : deployed; // nothing we recognise
+    }
+
+    /// <summary>A bare or wrapped JSON array that holds no entries: a real list of no policies.</summary>
+    private static bool IsEmptyJsonList(string text)
+    {
+        if (!text.StartsWith('{') && !text.StartsWith('[')) return false;
+        using var doc = JsonDocument.Parse(text);
+        var root = doc.RootElement;
+        if (root.ValueKind == JsonValueKind.Object && Prop(root, "Policies") is { ValueKind: JsonValueKind.Array } wrapped) root = wrapped;
+        return root.ValueKind == JsonValueKind.Array && root.GetArrayLength() == 0;
     }
 
     /// <summary>Newer builds print a JSON array (or <c>{"Policies":[…]}</c>) whose entries carry PolicyID, BasePolicyID and FriendlyName.</summary>

@@ -137,8 +137,9 @@ public static partial class WdacPolicyXml
             {
                 // The exe ITSELF is pinned by path, and the program files of its own
                 // folder with it, unless that folder is shared or user-writable.
-                if (writable) { notes.Add("skip " + rule.AppId + ": pinned path is user-writable"); continue; }
+                // The rule is written for the resolved path, so that is the path checked too.
                 var exePath = Path.GetFullPath(rule.Path);
+                if (writable || IsUserWritablePath(exePath)) { notes.Add("skip " + rule.AppId + ": pinned path is user-writable"); continue; }
                 w.AllowPath(exePath);
                 allowed++;
                 var folder = AppFolderOf(exePath);
