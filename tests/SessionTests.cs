@@ -31,4 +31,28 @@ public class SessionTests
         Assert.Equal(1, sweeper.EndShelfProcesses([WdacPlanner.FullAccessShelf], []));
         Assert.Equal(0, new ShelfProcessSweeper(() => null, processes, () => new HashSet<int> { 2 }).EndShelfProcesses(["school"], []));
     }
+
+    private sealed class OriginalName(string name) : IImageFacts
+    {
+        public void BeginTick() { }
+        public ImageFacts Read(string path) => new(true, false, null, name);
+    }
+
+    [Fact]
+    public void The_closer_ends_a_closed_apps_copy_but_not_a_Windows_program_or_a_permitted_app_of_the_same_original_name()
+    {
+        var now = DateTimeOffset.UtcNow;
+        var snapshot = new InventorySnapshot(1, "S-1-5-21-1-2-3-1001", now,
+            [App("game", "paid") with { CatalogNamed = true, OriginalFilename = "game.exe" }, App("notes", "free")]);
+        var processes = new FakeProcessTable(
+            new RunningProcess(20, 1, 2, @"C:\Users\kid\copy.exe", 0),
+            new RunningProcess(21, 1, 2, @"C:\Windows\System32\helper.exe", 0),
+            new RunningProcess(22, 1, 2, @"C:\Apps\notes\notes.exe", 0));
+        var closer = new ClosedAppCloser(() => snapshot, (app, _) => app.AppId == "game", _ => false, processes,
+            () => new HashSet<int> { 2 }, TimeSpan.Zero, new OriginalName("GAME.EXE"), _ => false, @"C:\Windows", @"C:\Program Files\RALVIDOR");
+
+        Assert.Equal(0, closer.Tick(now));   // the first sighting only warns
+        Assert.Equal(1, closer.Tick(now));
+        Assert.Equal([20], processes.Ended);
+    }
 }

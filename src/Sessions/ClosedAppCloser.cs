@@ -238,8 +238,8 @@ public sealed class ClosedAppCloser
             var image = Normalize(p.ImagePath);
             if (byPath.TryGetValue(image, out var app)) Claim(app.AppId, app.DisplayName, p);
             // Permitted apps and the machine programs: the digest and the folders speak for nothing there.
-            else if (!Under(image, windowsDir) && !Under(image, installDir) && !allowedPaths.Contains(image)
-                && externalFolders.FirstOrDefault(f => Under(image, f.Folder)).App is { } declared)
+            else if (Under(image, windowsDir) || Under(image, installDir) || allowedPaths.Contains(image)) continue;
+            else if (externalFolders.FirstOrDefault(f => Under(image, f.Folder)).App is { } declared)
                 Claim(declared.AppId, declared.DisplayName, p);
             else
             {
