@@ -57,7 +57,7 @@ public static class ShellBootstrap
         (@"Software\Microsoft\Windows\CurrentVersion\Policies\Explorer",
             "NoRun"),
         // Windows-key shortcuts off.
-        (@"Software\Microsoft\Windows\CurrentVersion\Explorer\Advanced",
+        (@"Software\Microsoft\Windows\CurrentVersion\Policies\Explorer",
             "NoWinKeys"),
         // VBA in Office 16.0 off.
         (@"Software\Policies\Microsoft\Office\16.0\Common",
