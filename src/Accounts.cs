@@ -349,10 +349,13 @@ public static class AccountManager
     {
         lock (FileLock)
         {
-            // LoadClassifications takes FileLock again; Monitor reentrancy allows it. This reads
-            // the raw file without a trust check, and the updated entry is appended last,
-            // replacing any earlier entry with the same exact SID.
-            var all = LoadClassifications().Where(a => a.Sid != sid).ToList();
+            // This reads the raw file without a trust check, and the updated entry is appended
+            // last, replacing any earlier entry with the same exact SID. A record that exists but
+            // cannot be read is not overwritten with the new entry alone: the save is refused.
+            var record = Parse(ClassificationFile);
+            if (record is null && File.Exists(ClassificationFile))
+                throw new IOException("classification record not readable: " + ClassificationFile);
+            var all = (record ?? []).Where(a => a.Sid != sid).ToList();
             all.Add(new ManagedAccount(sid, name, role));
             // Only the main file is written. The shadow catches up the next time LoadTrusted finds
             // this file trusted.

@@ -73,6 +73,17 @@ public class BackendTests
         Assert.Equal("pc-1", fake.Bodies("POST /family/mdm/pc-pairing")[0]!["device_id"]!.ToString());
     }
 
+    [Fact]
+    public void Classifying_the_child_leaves_an_unreadable_classification_record_as_it_is()
+    {
+        const string torn = """[{"sid":"S-1-5-21-100-200-300-500","name":"dad","role":"Adult"}""";
+        var path = Path.Combine(AgentConfig.Dir, "state", "accounts.json");
+        using var accounts = new MachineFile(path, torn);
+
+        Assert.Throws<IOException>(() => AccountManager.SetClassification(ChildSid, "kid", AccountRole.Child));
+        Assert.Equal(torn, File.ReadAllText(path));
+    }
+
     /// <summary>The pulse with the pieces the start hands it, over the test's folder.</summary>
     private sealed class PulseRig : IDisposable
     {
