@@ -388,6 +388,10 @@ public sealed class InventoryUploader
             }
             finally { if (File.Exists(tmp)) File.Delete(tmp); }
         }
-        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        {
+            LogOncePerDay("state", () => warn("inventory", "upload state not saved",
+                new { error = e.Message }));
+        }
     }
 }

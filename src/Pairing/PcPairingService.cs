@@ -547,9 +547,9 @@ public sealed class PcPairingService
                         RemoteLog.Error("pairing", "approval without usable credentials — a new pairing is needed", null);
                         Complete(); break;
                     }
-                    record.Approved = status;
+                    // A pairing completed while this poll was in flight stays completed.
+                    lock (_gate) { if (!ReferenceEquals(_record, record)) break; record.Approved = status; }
                     _store.Save(record);
-                    lock (_gate) _record = record;
                     RemoteLog.Info("pairing", "pairing approved by a parent", new { pairingId = record.PairingId, deviceAgentId = status.DeviceAgentId, familyId = status.FamilyId, assignment = !string.IsNullOrEmpty(status.Assignment?.Sid) });
                     _approved();
                 }
