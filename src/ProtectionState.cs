@@ -4,7 +4,7 @@ namespace ValbeLor;
 /// Single answer to "is this device currently protected?" — what the shield indicator shows
 /// (ShieldIndicator.Provider) and what the backend hears in telemetry. Protected means the child
 /// session holds its strict WDAC policy on the inventory base; the startup base alone is only
-/// "applied_partial", never "protected" (docs/14 C4). Edition limits are surfaced as "unsupported"
+/// "applied_partial", never "protected". Edition limits are surfaced as "unsupported"
 /// with the backend-fixed reason; the launcher and the process guard stay on.
 ///
 /// Pure state with injected time — no services, no process handles.
@@ -33,17 +33,17 @@ public static class ProtectionState
     static bool pendingReported;
     static bool enforcementOff;
     static string? unsupportedReason;
-    // B11 (D5): an adult switch while strict is off is announced with the next report — once per
+    // An adult switch while strict is off is announced with the next report — once per
     // child session.
     static bool adultSwitchReported;     // telemetry has reported the switch as not enforced
     static bool adultSwitchAlertSent;    // ... and that report was already carried
     static string? tamper;
 
     /// <summary>Fired on each change into an unprotected state, so the scheduled guard re-applies
-    /// without waiting for the next pulse — ADR-0066 D5.</summary>
+    /// without waiting for the next pulse.</summary>
     public static event Action? BecameUnprotected;
 
-    /// <summary>The one word the shield indicator paints (docs/14 C12):
+    /// <summary>The one word the shield indicator paints:
     /// "applied" | "applied_partial" | "unsupported" | "pending" | "failed" | "off", or null while
     /// there is no child session — the indicator is then silent by design.</summary>
     public static string? State { get { lock (Sync) return StateLocked(); } }
@@ -114,7 +114,7 @@ public static class ProtectionState
     }
 
     /// <summary>The pulse carried the open generation's verdict — it belongs to the episode it closed
-    /// even if a new session began during the pulse (ADR-0066 D5).</summary>
+    /// even if a new session began during the pulse.</summary>
     public static void TelemetrySent()
     {
         // Only a report the getter actually returned is marked carried; a pulse without one leaves
@@ -126,7 +126,7 @@ public static class ProtectionState
 
     /// <summary>
     /// Latest heartbeat summary — pending past the grace window is failed too, logged once per episode,
-    /// and goes to the backend so a long-lived agent cannot hide it (docs/14 C15 #5).
+    /// and goes to the backend so a long-lived agent cannot hide it.
     /// </summary>
     public static (string? State, string? Error) Telemetry
     {
@@ -170,7 +170,7 @@ public static class ProtectionState
     public static void BuildFinished() => Update(() => buildFinished = true);
 
     /// <summary>The machine cannot carry WDAC at all — the specific backend reason is preserved so
-    /// nothing is lost in translation (docs/14 C16 #2).</summary>
+    /// nothing is lost in translation.</summary>
     public static void WdacUnsupported(string reason) => Update(() => unsupportedReason = reason);
 
     /// <summary>A strict child policy deploy finished. <c>inventoryBase</c> marks a deploy on the
@@ -192,11 +192,11 @@ public static class ProtectionState
     public static void BaseCheckFailed(bool rolledBack)
         => Update(() => { deployed = rolledBack ? Deployed.StartupBase : Deployed.None; error = rolledBack ? "canary_rolled_back" : "canary_failed"; });
 
-    /// <summary>The preferred inventory base is deployed and confirmed (docs/14 C14).</summary>
+    /// <summary>The preferred inventory base is deployed and confirmed.</summary>
     public static void InventoryBaseDeployed()
         => Update(() => { deployed = Deployed.InventoryBase; error = null; });
 
-    /// <summary>The child's strict policy was removed (adult session) — fail-safe (ADR-0060 C3).</summary>
+    /// <summary>The child's strict policy was removed (adult session) — fail-safe.</summary>
     public static void StrictRemoved(string reason)
         => Update(() => { deployed = Deployed.None; error = reason; });
 
@@ -238,14 +238,14 @@ public static class ProtectionState
     });
 
     /// <summary>Enforcement was switched off deliberately (the operator's switch) — strict is not
-    /// deployed and the state reads "off" rather than unprotected (B7, ADR-0071).</summary>
+    /// deployed and the state reads "off" rather than unprotected.</summary>
     public static void EnforcementOff()
         => Update(() => { enforcementOff = true; deployed = Deployed.None; error = null; });
 
     /// <summary>Enforcement is back — strict builds for the next child session as usual.</summary>
     public static void EnforcementOn() => Update(() => enforcementOff = false);
 
-    /// <summary>RC-008 (docs/14 C10): the child now on the device is NOT a child session on the backend —
+    /// <summary>The child now on the device is NOT a child session on the backend —
     /// no strict WDAC policy exists or may be deployed, so the device correctly holds only the base.
     /// "failed" here is severe: it means unenforced exposure, localized + reported like adult_account.</summary>
     public static void NotAChildSession() => StrictRemoved("removed_for_adult_session");

@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace ValbeLor;
 
 /// <summary>
-/// ADR-0077 D5: unprivileged overlay status in the agent directory's public\status.json, readable
+/// Unprivileged overlay status in the agent directory's public\status.json, readable
 /// without admin elevation. Only the elevated service writes it; the public directory's access rules
 /// are ensured by the service before each write.
 /// </summary>
@@ -26,7 +26,7 @@ public static class PublicStatus
             ["hasChild"] = hasChild,
         });
 
-    /// <summary>ADR-0060 hard rule 1: only role "child" authorizes — never "adult".</summary>
+    /// <summary>Only role "child" authorizes — never "adult".</summary>
     public static bool HasChild(string? accountsJson)
     {
         // Empty, non-array or malformed JSON counts as no child. Entries that are not objects or
@@ -48,8 +48,8 @@ public static class PublicStatus
     }
 
     /// <summary>
-    /// Rewrite only when the content changes (ADR-0077 D5 — never every 15-s pulse). Service-only: the file never becomes
-    /// caller-writable (ADR-0078 D8); tmp-then-Move inside the service means readers never see a partial document.
+    /// Rewrite only when the content changes (never every 15-s pulse). Service-only: the file never becomes
+    /// caller-writable; tmp-then-Move inside the service means readers never see a partial document.
     /// </summary>
     public static void Publish(AgentConfig cfg)
     {
