@@ -394,7 +394,7 @@ public static class AccountManager
     public static IReadOnlyList<ManagedAccount> LoadClassifications()
     {
         lock (FileLock)
-            return Parse(ClassificationFile) ?? (IReadOnlyList<ManagedAccount>)Array.Empty<ManagedAccount>();
+            return Parse(ClassificationFile) ?? Array.Empty<ManagedAccount>();
     }
 
     /// <summary>

@@ -13,7 +13,7 @@ public static class WdacPolicyBuilder
 {
     public const string PolicyName = "RALVIDOR Enforcement";
 
-    private static readonly string StateDir = ValbeLor.Wdac.ProtectedStore.Root;
+    private static readonly string StateDir = ProtectedStore.Root;
     private static readonly string OutputCip = Path.Combine(StateDir, "ralvidor-enforcement.cip");
     private static readonly string StampFile = Path.Combine(StateDir, "wdac-build-stamp.txt");
     private static readonly string PolicyIdFile = Path.Combine(StateDir, "wdac-policy-id.txt");
@@ -36,14 +36,14 @@ public static class WdacPolicyBuilder
             string stamp = "xml-5:" + CipEngineFallback.CacheTag
                          + ":" + ComputeInstallStamp(installDir);
 
-            ValbeLor.Wdac.ProtectedStore.EnsureDirectory(StateDir);
+            ProtectedStore.EnsureDirectory(StateDir);
             // A stamp file that the store does not trust reads as null, so it never matches and
             // the policy is rebuilt.
-            string? builtStamp = ValbeLor.Wdac.ProtectedStore.IsTrusted(StampFile)
+            string? builtStamp = ProtectedStore.IsTrusted(StampFile)
                 ? File.ReadAllText(StampFile).Trim() : null;
 
             // Both checks must pass. A damaged cip is rebuilt even when the stamp still matches.
-            if (ValbeLor.Wdac.WdacShelfService.IsIntact(OutputCip) && stamp == builtStamp)
+            if (WdacShelfService.IsIntact(OutputCip) && stamp == builtStamp)
                 return true;
 
             // The support gate is checked only after the fast path, so an intact, current policy
@@ -59,8 +59,8 @@ public static class WdacPolicyBuilder
 
             var spec = new WdacPolicySpec(
                 "base",
-                ValbeLor.Wdac.WdacPlanner.BasePolicyId,
-                ValbeLor.Wdac.WdacPlanner.BasePolicyId, // stable PolicyID: only the content changes
+                WdacPlanner.BasePolicyId,
+                WdacPlanner.BasePolicyId, // stable PolicyID: only the content changes
                 PolicyName,
                 null,
                 Array.Empty<WdacRule>(),
@@ -82,14 +82,14 @@ public static class WdacPolicyBuilder
             // written once the new cip is in place.
             try { File.Delete(OutputCip + ".sha256"); } catch { }
             File.Move(tmpFile, OutputCip, overwrite: true);
-            File.WriteAllText(OutputCip + ".sha256", ValbeLor.Wdac.WdacShelfService.HashOf(OutputCip));
+            File.WriteAllText(OutputCip + ".sha256", WdacShelfService.HashOf(OutputCip));
             // The stamp is written last. A failure before this line leaves the old stamp, so the
             // next run rebuilds.
             File.WriteAllText(StampFile, stamp);
             // RemoveStrict falls back to this file when CiTool's list cannot be read.
-            File.WriteAllText(PolicyIdFile, ValbeLor.Wdac.WdacPlanner.BasePolicyId);
+            File.WriteAllText(PolicyIdFile, WdacPlanner.BasePolicyId);
 
-            RemoteLog.Info("wdac", "policy built", new { policyId = ValbeLor.Wdac.WdacPlanner.BasePolicyId });
+            RemoteLog.Info("wdac", "policy built", new { policyId = WdacPlanner.BasePolicyId });
             return true;
         }
         catch (Exception ex)
@@ -193,7 +193,7 @@ public static class WdacPolicyBuilder
     {
         // Ids are deduplicated case-insensitively.
         HashSet<string> ids = new(StringComparer.OrdinalIgnoreCase);
-        if (ValbeLor.Wdac.ProtectedStore.IsTrusted(PolicyIdFile))
+        if (ProtectedStore.IsTrusted(PolicyIdFile))
         {
             string id = CiToolOutput.NormalizeId(File.ReadAllText(PolicyIdFile));
             // Only an id that parses as a GUID is kept.
