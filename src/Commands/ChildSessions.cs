@@ -2,7 +2,7 @@ namespace ValbeLor.Commands;
 
 /// <summary>
 /// The child commands' common prelude: the signed-in sessions whose account resolves
-/// Child (§11.12) right now — the session id, the account and the SID, one resolution
+/// Child right now — the session id, the account and the SID, one resolution
 /// each (fail closed: an unreadable identity is not a child).
 /// </summary>
 public static class ChildSessions

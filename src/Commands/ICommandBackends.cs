@@ -50,7 +50,7 @@ public interface IDeviceActions
     /// <summary>The child's app rules changed — apply them now.</summary>
     void AppRulesChanged();
 
-    /// <summary>Runs one update check now, as the caller does (SEC-30).</summary>
+    /// <summary>Runs one update check now, as the caller does.</summary>
     Task<bool> ForceUpdateAsync(CancellationToken ct);
 }
 

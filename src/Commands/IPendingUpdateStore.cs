@@ -3,7 +3,7 @@ using ValbeLor.Wdac;
 namespace ValbeLor.Commands;
 
 /// <summary>
-/// The persisted update-deferral state (SEC-29): survives an agent restart so a child's
+/// The persisted update-deferral state: survives an agent restart so a child's
 /// deferral still holds through the version's arrival.
 /// </summary>
 public interface IPendingUpdateStore

@@ -3,7 +3,7 @@ using ValbeLor.Wdac;
 namespace ValbeLor.Commands;
 
 /// <summary>
-/// The "update deferral" coordinator (§13.4).
+/// The "update deferral" coordinator.
 ///
 /// Default behavior: a new version <b>waits</b> for its first quiet moment — no child
 /// signed in and the strict base not deployed — and then installs.
@@ -439,7 +439,7 @@ public sealed class UpdateGate
     }
 
     /// <summary>
-    /// The <c>GET /v1/session/state</c> wire object (§17). The timestamps are nullable on
+    /// The <c>GET /v1/session/state</c> wire object. The timestamps are nullable on
     /// the wire: a deferral already in the past is not offered.
     /// </summary>
     public object SessionState()
@@ -465,7 +465,7 @@ public sealed class UpdateGate
     }
 
     /// <summary>
-    /// The liveness sidecar's view of the gate (§8). Null with nothing pending.
+    /// The liveness sidecar's view of the gate. Null with nothing pending.
     /// <c>childSignedIn</c> is null when the session enumeration itself failed.
     /// </summary>
     public object? Telemetry()

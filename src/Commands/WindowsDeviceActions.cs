@@ -6,7 +6,7 @@ using ValbeLor.Wdac;
 namespace ValbeLor.Commands;
 
 /// <summary>
-/// The real device actions (§11.9): end child app processes per session, set each
+/// The real device actions: end child app processes per session, set each
 /// signed-in child shell the kiosk mode asks for, disconnect the child sessions,
 /// reload the app rules, and run the same update check the caller uses.
 ///
