@@ -4,7 +4,7 @@ namespace ValbeLor.Commands;
 
 public sealed record AppAccess(bool Allowed, string Reason);
 
-/// <summary>Политиката не е зачувана; олабавената промена е вратена пред фрлањето.</summary>
+/// <summary>The policy was not saved; a loosening change was rolled back before the throw.</summary>
 public sealed class PolicyNotSavedException() : IOException("device policy not saved");
 
 public sealed record PolicyView(bool Kiosk, bool Locked, int? DailyLimitMinutes,
@@ -153,7 +153,7 @@ public sealed class ChildPolicy
         }
     }
 
-    /// <summary>Null кога нема дневен лимит; инаку најмалку 0.</summary>
+    /// <summary>Null when there is no daily limit; otherwise at least 0.</summary>
     public double? RemainingScreenSeconds(DateTimeOffset now)
     {
         lock (sync) return RemainingLocked(now);
