@@ -8,7 +8,7 @@ namespace ValbeLor.Commands;
 /// are answered from the ack store and never re-applied.</summary>
 public sealed class CommandExecutor
 {
-    public const int MaxMinutes = 1440;
+    public const int MaxMinutes = ChildPolicy.MaxMinutes;
     public const string PcPurchase = "pc_purchase";
     public static readonly TimeSpan UpdateCommandTtl = TimeSpan.FromHours(24);
     /// <summary>
@@ -245,7 +245,7 @@ public sealed class CommandExecutor
     }
 
     internal static bool IsValidAppId(string? id)
-        => !string.IsNullOrWhiteSpace(id) && id.Length <= AckCacheSize && !id.Any(char.IsControl);
+        => !string.IsNullOrWhiteSpace(id) && id.Length <= 256 && !id.Any(char.IsControl);
 
     internal static string? ReadString(JsonElement? p, string prop)
         => p is { ValueKind: JsonValueKind.Object } el && el.TryGetProperty(prop, out var v) && v.ValueKind == JsonValueKind.String
