@@ -1,6 +1,6 @@
 namespace ValbeLor.Wdac;
 
-/// <summary>The WDAC file-rule evidence a correct installed program must provide (SEC-06).</summary>
+/// <summary>The WDAC file-rule evidence a correct installed program must provide.</summary>
 public interface IWdacFileInspector
 {
     /// <summary>

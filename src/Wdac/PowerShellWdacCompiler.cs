@@ -1,9 +1,9 @@
 namespace ValbeLor.Wdac;
 
 /// <summary>
-/// 调用 policy/build-wdac-policy.ps1，将 WdacPolicySpec 编译为 .cip 策略文件。
-/// 脚本退出码为 0、输出文件存在且标准输出含 POLICY_ID=&lt;策略 ID&gt; 时视为成功；
-/// 失败时记录远程日志并删除输出文件。
+/// Runs policy/build-wdac-policy.ps1 to compile a WdacPolicySpec into a .cip policy file.
+/// It succeeds when the script exits 0, the output file exists and standard output holds
+/// POLICY_ID=&lt;policy id&gt;; on failure it logs remotely and deletes the output file.
 /// </summary>
 public sealed class PowerShellWdacCompiler : IWdacCompiler
 {
