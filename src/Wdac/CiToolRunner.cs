@@ -1,8 +1,5 @@
 namespace ValbeLor.Wdac;
 
-using System;
-using System.Collections.Generic;
-
 /// <summary>UpdatePolicy / RemovePolicy / ListPolicies against <c>CiTool.exe</c>, atop <c>SystemUtil.RunCiToolRaw</c>.</summary>
 public sealed class CiToolRunner : ICiTool
 {

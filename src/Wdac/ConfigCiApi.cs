@@ -41,41 +41,41 @@ internal sealed class ConfigCiApi
     {
         var input = In.Stream;
         Func<object?[], object?>? load = null;
-        var loadName = (string?)null;
+        string? loadName = null;
         // Loaders are tried in a fixed order and the first match wins: Stream constructor, path
         // constructor, static Stream factory, static path factory. Only the path forms switch the
         // input to a file on disk.
-        var general = type.GetConstructor(Inst, null, [typeof(Stream)], null);
-        if (general != null)
+        var streamConstructor = type.GetConstructor(Inst, null, [typeof(Stream)], null);
+        if (streamConstructor != null)
         {
-            load = a => general.Invoke(a);
+            load = a => streamConstructor.Invoke(a);
             loadName = ".ctor(Stream)";
         }
         else
         {
-            var gp = type.GetConstructor(Inst, null, [typeof(string)], null);
-            if (gp != null)
+            var pathConstructor = type.GetConstructor(Inst, null, [typeof(string)], null);
+            if (pathConstructor != null)
             {
                 input = In.Path;
-                load = a => gp.Invoke(a);
+                load = a => pathConstructor.Invoke(a);
                 loadName = ".ctor(String)";
             }
             else
             {
-                var fs = Factory(type, typeof(Stream));
-                if (fs != null)
+                var streamFactory = Factory(type, typeof(Stream));
+                if (streamFactory != null)
                 {
-                    load = a => fs.Invoke(null, a);
-                    loadName = Describe(fs);
+                    load = a => streamFactory.Invoke(null, a);
+                    loadName = Describe(streamFactory);
                 }
                 else
                 {
-                    var fp = Factory(type, typeof(string));
-                    if (fp != null)
+                    var pathFactory = Factory(type, typeof(string));
+                    if (pathFactory != null)
                     {
                         input = In.Path;
-                        load = a => fp.Invoke(null, a);
-                        loadName = Describe(fp);
+                        load = a => pathFactory.Invoke(null, a);
+                        loadName = Describe(pathFactory);
                     }
                 }
             }
@@ -87,13 +87,13 @@ internal sealed class ConfigCiApi
             // Converters are tried in the same spirit: Stream sink, then a file path
             // (SIConvertToBinaryFile before SIConvertToBinary(String)), then a parameterless
             // overload.
-            convert = T(type.GetMethod("SIConvertToBinary", Inst, null, [typeof(Stream)], null), Out.Stream)
-                   ?? T(type.GetMethod("SIConvertToBinaryFile", Inst, null, [typeof(string)], null)
+            convert = Converter(type.GetMethod("SIConvertToBinary", Inst, null, [typeof(Stream)], null), Out.Stream)
+                   ?? Converter(type.GetMethod("SIConvertToBinaryFile", Inst, null, [typeof(string)], null)
                         ?? type.GetMethod("SIConvertToBinary", Inst, null, [typeof(string)], null), Out.Path)
-                   ?? T(type.GetMethod("SIConvertToBinary", Inst, null, Type.EmptyTypes, null), Out.Bytes);
+                   ?? Converter(type.GetMethod("SIConvertToBinary", Inst, null, Type.EmptyTypes, null), Out.Bytes);
             // The parameterless form only counts if it returns byte[]; the Stream and Path forms
             // may return anything.
-            static (Out, MethodInfo)? T(MethodInfo? m, Out o) =>
+            static (Out, MethodInfo)? Converter(MethodInfo? m, Out o) =>
                 m != null && (o != Out.Bytes || m.ReturnType == typeof(byte[])) ? (o, m) : null;
         }
 
@@ -114,7 +114,7 @@ internal sealed class ConfigCiApi
     /// A factory is any non-generic static method returning the type itself from exactly one
     /// parameter of the given type; the first one found is taken.
     /// </summary>
-    private static MethodInfo? Factory(Type type, Type arg) => type.GetMethods(Stat | BindingFlags.Public | BindingFlags.NonPublic).FirstOrDefault(m =>
+    private static MethodInfo? Factory(Type type, Type arg) => type.GetMethods(Stat).FirstOrDefault(m =>
         m.ReturnType == type && m.GetParameters() is { Length: 1 } p && p[0]?.ParameterType == arg && !m.ContainsGenericParameters);
 
     private static string Params(MethodBase m) => string.Join(",", m.GetParameters().Select(p => p.ParameterType.Name));

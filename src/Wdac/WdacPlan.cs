@@ -2,7 +2,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using ValbeLor.Inventory;
-using ValbeLor.Wdac;
 
 namespace ValbeLor.Wdac;
 
