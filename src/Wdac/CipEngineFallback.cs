@@ -87,7 +87,7 @@ public sealed class PackageCipEngine : ICipEngine
     {
         using var input = new MemoryStream(xml, writable: false);
         using var output = new MemoryStream();
-        Microsoft.Security.CodeIntegrity.Policy.ConvertFromCodeIntegrityPolicy((Stream)input, (Stream)output);
+        Policy.ConvertFromCodeIntegrityPolicy(input, output);
         return output.ToArray();
     }
 }
@@ -209,17 +209,14 @@ public sealed class InboxConfigCiEngine : ICipEngine
 
         // The owner must equal the TrustedInstaller SID exactly. An owner that is not a
         // SecurityIdentifier fails.
-        var fileSystemOwner = new FileInfo(file).GetAccessControl().GetOwner(typeof(SecurityIdentifier));
-        if (fileSystemOwner is SecurityIdentifier fileOwner)
-            return fileOwner == TrustedInstaller;
-        return false;
+        return new FileInfo(file).GetAccessControl().GetOwner(typeof(SecurityIdentifier)) is SecurityIdentifier fileOwner
+            && fileOwner == TrustedInstaller;
     }
 
     public byte[] Convert(byte[] xml)
     {
-        var work = api.Value;
         // The inbox conversion works through files under WorkDir.
-        return work.Convert(xml, WorkDir);
+        return api.Value.Convert(xml, WorkDir);
     }
 }
 
