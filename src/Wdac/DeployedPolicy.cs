@@ -1,9 +1,6 @@
-namespace ValbeLor.Wdac;
-
-using System;
-using System.Collections.Generic;
-using System.Linq;
 using System.Text.Json;
+
+namespace ValbeLor.Wdac;
 
 /// <summary>One <c>CiTool.exe --list-policies</c> row, reduced to the fields the matching needs.</summary>
 public sealed record DeployedPolicy(string PolicyId, string BasePolicyId, string FriendlyName);

@@ -22,18 +22,18 @@ public static class MicrosoftSignersTemplate
         // Kernel-mode and user-mode scenarios each get their own AllowedSigners list.
         var kmci = new XElement(Ns + "AllowedSigners");
         var umci = new XElement(Ns + "AllowedSigners");
-        foreach (var (name, friendly, hash) in WellKnownRoots)
+        foreach (var (name, friendly, value) in WellKnownRoots)
         {
             signers.Add(Signer("ID_SIGNER_" + name, friendly,
-                new XElement(Ns + "CertRoot", new XAttribute("Type", "Wellknown"), new XAttribute("Value", hash))));
+                new XElement(Ns + "CertRoot", new XAttribute("Type", "Wellknown"), new XAttribute("Value", value))));
             kmci.Add(Allowed("ID_SIGNER_" + name));
         }
         // Each root is added a second time under an _UMCI ID, because signer IDs must be unique
         // and each scenario references its own signers.
-        foreach (var (name, friendly, hash) in WellKnownRoots)
+        foreach (var (name, friendly, value) in WellKnownRoots)
         {
             signers.Add(Signer("ID_SIGNER_" + name + "_UMCI", friendly,
-                new XElement(Ns + "CertRoot", new XAttribute("Type", "Wellknown"), new XAttribute("Value", hash))));
+                new XElement(Ns + "CertRoot", new XAttribute("Type", "Wellknown"), new XAttribute("Value", value))));
             umci.Add(Allowed("ID_SIGNER_" + name + "_UMCI"));
         }
         // The Store signer is allowed in user mode only and narrowed by the Store EKU defined
@@ -95,10 +95,10 @@ public static class MicrosoftSignersTemplate
     internal const string StoreEku = "010a2b0601040182374c0301";
 
     /// <summary>
-    /// Despite the field name, these short values go into CertRoot with Type Wellknown, not TBS.
+    /// These short values go into CertRoot with Type Wellknown, not TBS.
     /// Names must stay unique, since they form the signer IDs.
     /// </summary>
-    internal static readonly IReadOnlyList<(string Name, string FriendlyName, string Tbs)> WellKnownRoots = new[]
+    internal static readonly IReadOnlyList<(string Name, string FriendlyName, string Value)> WellKnownRoots = new[]
     {
         ("MICROSOFT_PRODUCT_1997", "MincryptKnownRootMicrosoftProductRoot1997", "04"),
         ("MICROSOFT_PRODUCT_2001", "MincryptKnownRootMicrosoftProductRoot2001", "05"),
