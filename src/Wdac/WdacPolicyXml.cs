@@ -161,16 +161,16 @@ public static partial class WdacPolicyXml
                                 // cannot be read, gets no path rule either.
                                 if (sib.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
                                 {
-                                    var sibF = inputs.Facts(sib);
-                                    var sibName = sibF?.OriginalFileName;
+                                    var siblingFacts = inputs.Facts(sib);
+                                    var siblingName = siblingFacts?.OriginalFileName;
                                     // The check runs on both the name on disk and the original
                                     // file name, so a renamed shell is still kept closed. Only
                                     // .exe siblings are checked this way; other program files get
                                     // a path rule without it.
-                                    if (sibF == null || ValbeLor.Inventory.PlatformFloor.IsTool(
+                                    if (siblingFacts == null || ValbeLor.Inventory.PlatformFloor.IsTool(
                                             Path.GetFileName(sib))
-                                        || (sibName != null && ValbeLor.Inventory.PlatformFloor.IsTool(
-                                            sibName)))
+                                        || (siblingName != null && ValbeLor.Inventory.PlatformFloor.IsTool(
+                                            siblingName)))
                                     {
                                         notes.Add("kept closed in " + rule.AppId + ": " + Path.GetFileName(sib));
                                         continue;
@@ -541,9 +541,9 @@ public static partial class WdacPolicyXml
                       + (f.FileVersion ?? "0.0.0.0") + "|"
                       + string.Join(",", f.Signers.Select(s => s.IssuerTbsHash + "/" + s.LeafCommonName));
             if (!seen.Add(key)) return;
-            var arId = $"ID_FILEATTRIB_RALVIDOR_APP_{++next}";
+            var attributeId = $"ID_FILEATTRIB_RALVIDOR_APP_{++next}";
             fileRules.Add(new XElement(Ns + "FileAttrib",
-                new XAttribute("ID", arId),
+                new XAttribute("ID", attributeId),
                 new XAttribute("FriendlyName", $"{originalFileName} FileAttribute"),
                 new XAttribute("FileName", originalFileName),
                 new XAttribute("MinimumFileVersion", f.FileVersion ?? "0.0.0.0")));
@@ -564,7 +564,7 @@ public static partial class WdacPolicyXml
                     new XElement(Ns + "CertPublisher",
                         new XAttribute("Value", s.LeafCommonName)),
                     new XElement(Ns + "FileAttribRef",
-                        new XAttribute("RuleID", arId))));
+                        new XAttribute("RuleID", attributeId))));
                 allowedSigners.Add(sid);
             }
         }

@@ -370,11 +370,11 @@ public sealed class WdacShelfService : IShelfEnforcer
     {
         try
         {
-            var rec = cip + ".sha256";
-            if (!ProtectedStore.IsTrusted(cip) || !ProtectedStore.IsTrusted(rec) || new FileInfo(cip).Length <= 0) return false;
+            var record = cip + ".sha256";
+            if (!ProtectedStore.IsTrusted(cip) || !ProtectedStore.IsTrusted(record) || new FileInfo(cip).Length <= 0) return false;
             // HashOf yields uppercase hex; the comparison ignores case so a lowercase record still
             // matches.
-            return string.Equals(File.ReadAllText(rec).Trim(), HashOf(cip), StringComparison.OrdinalIgnoreCase);
+            return string.Equals(File.ReadAllText(record).Trim(), HashOf(cip), StringComparison.OrdinalIgnoreCase);
         }
         catch { return false; }
     }
