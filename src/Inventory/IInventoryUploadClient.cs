@@ -4,7 +4,7 @@ namespace ValbeLor.Inventory;
 
 /// <summary>
 /// The inventory wire contract the uploader depends on — a seam so the retry, dedupe
-/// and per-pair idempotency logic is testable without a server (md/agent-reporting.md §9).
+/// and per-pair idempotency logic is testable without a server.
 /// </summary>
 public interface IInventoryUploadClient
 {
