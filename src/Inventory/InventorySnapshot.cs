@@ -3,25 +3,12 @@ using System.Text.Json.Serialization;
 
 namespace ValbeLor.Inventory;
 
-public sealed record InventorySnapshot
+public sealed record InventorySnapshot(
+    int SchemaVersion,
+    string UserSid,
+    DateTimeOffset ScannedAt,
+    IReadOnlyList<InventoryApp> Apps)
 {
-    public int SchemaVersion { get; init; }
-    public string UserSid { get; init; }
-    public DateTimeOffset ScannedAt { get; init; }
-    public IReadOnlyList<InventoryApp> Apps { get; init; }
-
-    public InventorySnapshot(
-        int SchemaVersion,
-        string UserSid,
-        DateTimeOffset ScannedAt,
-        IReadOnlyList<InventoryApp> Apps)
-    {
-        this.SchemaVersion = SchemaVersion;
-        this.UserSid = UserSid;
-        this.ScannedAt = ScannedAt;
-        this.Apps = Apps;
-    }
-
     /// <summary>
     /// Schema version 1 is the only version LoadCached accepts. ScannedAt of MinValue marks a
     /// snapshot that was never scanned, and NeedsReclassify never treats one as stale.

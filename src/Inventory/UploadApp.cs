@@ -6,43 +6,15 @@ namespace ValbeLor.Inventory;
 /// Property names are fixed by attributes, so the serialized names do not depend on which
 /// serializer options are used.
 /// </summary>
-public sealed record UploadApp
-{
-    [JsonPropertyName("app_id")] public string AppId { get; init; }
-    [JsonPropertyName("display_name")] public string DisplayName { get; init; }
-    [JsonPropertyName("publisher")] public string? Publisher { get; init; }
-    [JsonPropertyName("kind")] public string Kind { get; init; }
-    [JsonPropertyName("scope")] public string Scope { get; init; }
-    [JsonPropertyName("verification")] public string Verification { get; init; }
-    [JsonPropertyName("verification_reason")] public string? VerificationReason { get; init; }
-    [JsonPropertyName("package_name")] public string? PackageName { get; init; }
-    [JsonPropertyName("path")] public string Path { get; init; }
-    [JsonPropertyName("icon_sha256")] public string? IconSha256 { get; init; }
-    [JsonPropertyName("app_category")] public string? AppCategory { get; init; }
-
-    public UploadApp(
-        string AppId,
-        string DisplayName,
-        string? Publisher,
-        string Kind,
-        string Scope,
-        string Verification,
-        string? VerificationReason,
-        string? PackageName,
-        string Path,
-        string? IconSha256,
-        string? AppCategory = null)
-    {
-        this.AppId = AppId;
-        this.DisplayName = DisplayName;
-        this.Publisher = Publisher;
-        this.Kind = Kind;
-        this.Scope = Scope;
-        this.Verification = Verification;
-        this.VerificationReason = VerificationReason;
-        this.PackageName = PackageName;
-        this.Path = Path;
-        this.IconSha256 = IconSha256;
-        this.AppCategory = AppCategory;
-    }
-}
+public sealed record UploadApp(
+    [property: JsonPropertyName("app_id")] string AppId,
+    [property: JsonPropertyName("display_name")] string DisplayName,
+    [property: JsonPropertyName("publisher")] string? Publisher,
+    [property: JsonPropertyName("kind")] string Kind,
+    [property: JsonPropertyName("scope")] string Scope,
+    [property: JsonPropertyName("verification")] string Verification,
+    [property: JsonPropertyName("verification_reason")] string? VerificationReason,
+    [property: JsonPropertyName("package_name")] string? PackageName,
+    [property: JsonPropertyName("path")] string Path,
+    [property: JsonPropertyName("icon_sha256")] string? IconSha256,
+    [property: JsonPropertyName("app_category")] string? AppCategory = null);
