@@ -45,12 +45,12 @@ public sealed class InventoryService
     /// The class floor as evaluated at scan time, recorded on every app.
     private string FloorAtScan(
         DiscoveredApp app,
-        (string Category, bool Reviewed) decision)
+        (string Category, bool FloorRisk) decision)
     {
         var floor = PlatformFloor.Reason(app, WindowsDirectory, InstallDirectory);
-        // Only a system_tool floor can be waived, and only for an allowed, unreviewed app. Any
-        // other floor reason is always recorded. An empty string means no floor.
-        var approved = decision.Category is "free" or "earn" or "paid" && !decision.Reviewed;
+        // Only a system_tool floor can be waived, and only for an allowed app the catalog names.
+        // Any other floor reason is always recorded. An empty string means no floor.
+        var approved = decision.Category is "free" or "earn" or "paid" && !decision.FloorRisk;
         if (floor is not null && !(approved && floor == "system_tool"))
             return floor;
         return "";

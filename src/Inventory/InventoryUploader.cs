@@ -333,10 +333,10 @@ public sealed class InventoryUploader
     {
         foreach (var a in apps)
         {
-            var u = ToUpload(a);
-            if (u.VerificationReason is not null)
-                LogOncePerDay("closed:" + u.AppId + ":" + u.VerificationReason, () =>
-                    warn("app_policy", "kept closed", new { app = u.AppId, reason = u.VerificationReason, publisher = u.Publisher, scope = u.Scope }));
+            var upload = ToUpload(a);
+            if (upload.VerificationReason is not null)
+                LogOncePerDay("closed:" + upload.AppId + ":" + upload.VerificationReason, () =>
+                    warn("app_policy", "kept closed", new { app = upload.AppId, reason = upload.VerificationReason, publisher = upload.Publisher, scope = upload.Scope }));
         }
     }
 
@@ -346,7 +346,7 @@ public sealed class InventoryUploader
     private void LogOncePerDay(string key, Action log)
     {
         var today = DateOnly.FromDateTime(now().UtcDateTime);
-        if (loggedReasons.TryGetValue(key, out var d) && d == today) return;
+        if (loggedReasons.TryGetValue(key, out var loggedOn) && loggedOn == today) return;
         loggedReasons[key] = today;
         log();
     }
