@@ -24,8 +24,8 @@ namespace ValbeLor.Sessions
                 var now = Clock();
                 // Expired entries are dropped only here, so the map holds just ids registered
                 // within the last Grace (15 s) plus the new one.
-                foreach (var g in started.Where(e => now - e.Value > Grace).Select(e => e.Key).ToArray())
-                    started.Remove(g);
+                foreach (var expired in started.Where(e => now - e.Value > Grace).Select(e => e.Key).ToArray())
+                    started.Remove(expired);
                 started[processId] = now;
             }
         }

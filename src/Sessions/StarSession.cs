@@ -79,16 +79,16 @@ namespace ValbeLor.Sessions
         public IReadOnlyList<EndedStarSession> LoadEnded()
         {
             // This must match the suffix SaveEnded writes to.
-            var ef = file + ".ended";
+            var endedFile = file + ".ended";
             try
             {
-                if (!File.Exists(ef)) return Array.Empty<EndedStarSession>();
-                if (!ProtectedStore.IsTrusted(ef))
+                if (!File.Exists(endedFile)) return Array.Empty<EndedStarSession>();
+                if (!ProtectedStore.IsTrusted(endedFile))
                 {
-                    RemoteLog.Error("sessions", "ended-session list not written by the agent — ignored", new { file = ef });
+                    RemoteLog.Error("sessions", "ended-session list not written by the agent — ignored", new { file = endedFile });
                     return Array.Empty<EndedStarSession>();
                 }
-                return JsonSerializer.Deserialize<EndedStarSession[]>(File.ReadAllText(ef), InventoryJson.Options)
+                return JsonSerializer.Deserialize<EndedStarSession[]>(File.ReadAllText(endedFile), InventoryJson.Options)
                     ?? Array.Empty<EndedStarSession>();
             }
             catch (Exception ex)

@@ -267,11 +267,11 @@ public sealed class StarSessionManager
         {
             // Without a plan the device is locked down; while the lock-down does not hold the
             // re-lock stays pending so Tick retries it.
-            bool tight = enforcer.LockDown();
-            if (!tight && !WdacSupport.Unavailable)
+            bool lockedDown = enforcer.LockDown();
+            if (!lockedDown && !WdacSupport.Unavailable)
                 RemoteLog.Error("sessions", "lock-down before the first plan failed",
                     new { sessions = sessions.Count });
-            SetRelockPending(!tight);
+            SetRelockPending(!lockedDown);
             // With no plan, open sessions are kept rather than closed. They count as degraded
             // until a plan is known and Apply succeeds.
             shelvesDegraded = sessions.Count > 0;
