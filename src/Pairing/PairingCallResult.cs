@@ -1,6 +1,6 @@
 namespace ValbeLor.Pairing;
 
-/// <summary>How one HTTP call to the cloud ended (§4, §14) — transport-shaped, never message text.</summary>
+/// <summary>How one HTTP call to the cloud ended — transport-shaped, never message text.</summary>
 public enum PairingCallResult
 {
     /// <summary>Success, or an authoritative cloud answer the caller acts on (409 rate, 422, 401).</summary>
