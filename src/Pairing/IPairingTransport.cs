@@ -3,7 +3,7 @@ namespace ValbeLor.Pairing;
 /// <summary>
 /// One pairing attempt's three calls. The HTTP seam the orchestrator takes — the
 /// threshold tests inject recorded replies here; the host's own calls stay
-/// <see cref="PairingClient"/>'s.
+/// <see cref="HttpPairingTransport"/>'s.
 /// </summary>
 public interface IPairingTransport
 {

@@ -3,7 +3,7 @@ using ValbeLor.Net;
 namespace ValbeLor.Pairing;
 
 /// <summary>
-/// What <see cref="PairingClient"/> actually tried on the wire. Carried on
+/// What <see cref="HttpPairingTransport"/> actually tried on the wire. Carried on
 /// <see cref="PairingReply{T}"/> rather than on the answer so a failed call's
 /// reason still survives.
 /// </summary>
