@@ -3,28 +3,28 @@ using ValbeLor.Net;
 namespace ValbeLor.Pairing;
 
 /// <summary>
-/// Parear o PC com a conta da familia. O agente abre um pareamento com codigo, a pagina local mostra o codigo
-/// e o app dos pais aceita; o agente espera consultando o status.
+/// Pairs the PC with the family account. The agent opens a pairing with a code, the local page shows the code
+/// and the parents' app accepts it; the agent waits by polling the status.
 /// </summary>
 public sealed class PcPairingService
 {
-    /// <summary>Com a pagina aberta, o aceite aparece em alguns segundos.</summary>
+    /// <summary>With the page open, the acceptance shows up within a few seconds.</summary>
     public static readonly TimeSpan FastPoll = TimeSpan.FromSeconds(5);
-    /// <summary>Sem ninguem olhando a pagina: espaca, mas nao para.</summary>
+    /// <summary>With nobody watching the page: polls less often, but does not stop.</summary>
     public static readonly TimeSpan SlowPoll = TimeSpan.FromSeconds(30);
-    /// <summary>Pagina aberta ha menos disto conta como "a janela esta olhando".</summary>
+    /// <summary>A page opened less than this long ago counts as "the window is watching".</summary>
     public static readonly TimeSpan ShownWindow = TimeSpan.FromSeconds(30);
-    /// <summary>Passado o expiresAt, o par vale so para o poll — um aceite no ultimo instante ainda e achado.</summary>
+    /// <summary>Past expiresAt, the pair is still good for the poll — an acceptance at the last moment is still found.</summary>
     public static readonly TimeSpan ExpiredGrace = TimeSpan.FromMinutes(2);
-    /// <summary>Abertura automatica no maximo a cada tanto: codigo expirado sozinho nao pode virar laco.</summary>
+    /// <summary>Automatic opening at most this often: an expired code alone must not turn into a loop.</summary>
     public static readonly TimeSpan MinCreateInterval = TimeSpan.FromSeconds(20);
-    /// <summary>Teto de aberturas por hora.</summary>
+    /// <summary>Cap on openings per hour.</summary>
     public const int MaxCreatesPerHour = 6;
-    /// <summary>Depois de um 429, o agente para de abrir por este tanto.</summary>
+    /// <summary>After a 429, the agent stops opening for this long.</summary>
     public static readonly TimeSpan RateLimitBackoff = TimeSpan.FromMinutes(5);
-    /// <summary>Polls seguidos sem resposta antes de procurar outra entrada do backend.</summary>
+    /// <summary>Consecutive polls without an answer before another backend entry point is looked for.</summary>
     public const int PollMissesBeforeSwitch = 2;
-    /// <summary>Por quanto tempo uma rota que falhou fica por ultimo.</summary>
+    /// <summary>How long a route that failed stays last.</summary>
     internal static readonly TimeSpan SuspectHold = TimeSpan.FromMinutes(10);
 
     private readonly IPairingTransport _transport;
@@ -45,9 +45,9 @@ public sealed class PcPairingService
     private DateTimeOffset _lastCreate = DateTimeOffset.MinValue;
     private DateTimeOffset _backoffUntil = DateTimeOffset.MinValue;
 
-    // O ultimo lugar que nao respondeu, com quando expira. E "nao agora" e nao "nunca": a rota volta
-    // sozinha quando o prazo passa, e a TTL nao sobrevive a reinicio — um PC que desligou no meio da
-    // penalidade nao pode acordar sem rota.
+    // The last place that did not answer, with when that expires. It means "not now", not "never": the
+    // route comes back by itself when the time passes, and the TTL does not survive a restart — a PC that
+    // shut down in the middle of the penalty must not wake up without a route.
     private readonly Dictionary<string, DateTimeOffset> _createSuspect = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, DateTimeOffset> _pollFailed = new(StringComparer.OrdinalIgnoreCase);
 
@@ -56,19 +56,19 @@ public sealed class PcPairingService
     private bool _refreshWanted;
     private string? _error;
 
-    /// <summary>Polls seguidos sem resposta.</summary>
+    /// <summary>Consecutive polls without an answer.</summary>
     private int _pollMisses;
 
-    /// <summary>Teto das sondagens em paralelo do RankAsync.</summary>
+    /// <summary>Cap on the parallel probes of RankAsync.</summary>
     internal TimeSpan ProbeDeadline { get; init; } = TimeSpan.FromSeconds(12);
 
-    /// <summary>Quanto o vencedor espera pelas sondagens anteriores a ele que ainda estao pendentes.</summary>
+    /// <summary>How long the winner waits for the probes ahead of it that are still pending.</summary>
     internal TimeSpan PreferenceGrace { get; init; } = TimeSpan.FromMilliseconds(300);
 
-    /// <summary>Teto de uma abertura inteira, somando todas as rotas.</summary>
+    /// <summary>Cap on one whole opening, across all routes.</summary>
     internal TimeSpan OverallDeadline { get; init; } = TimeSpan.FromSeconds(20);
 
-    /// <summary>Piso de cada POST quando o tempo que sobra e rateado entre as rotas.</summary>
+    /// <summary>Floor for each POST when the time left is shared among the routes.</summary>
     internal TimeSpan MinPostBudget { get; init; } = TimeSpan.FromSeconds(7);
 
     public PcPairingService(IPairingTransport transport, PairingStore store,
@@ -89,14 +89,14 @@ public sealed class PcPairingService
         _record = store.Load();
     }
 
-    /// <summary>Snapshot para a janela; chamar marca a pagina como aberta (poll rapido).</summary>
+    /// <summary>Snapshot for the window; calling it marks the page as open (fast poll).</summary>
     public object PipeState(bool refresh, bool privileged = false)
     {
         var now = _clock();
         lock (_gate)
         {
-            // Sem pareamento necessario, a janela ve o PC como aprovado.
-            // Sem chamada privilegiada e sem permissao para a crianca parear, so o pai no PC abre.
+            // With no pairing needed, the window sees the PC as approved.
+            // Without a privileged call and without permission for the child to pair, only the parent at the PC opens one.
             if (!_needed() && _record?.Approved == null) return new { installed = true, pairingState = "approved", code = (string?)null, expiresAt = (DateTimeOffset?)null, error = (string?)null };
             if (!privileged && !_childMayPair()) return new { installed = true, pairingState = "none", code = (string?)null, expiresAt = (DateTimeOffset?)null, error = "parent_at_pc" };
             _lastAsked = now;
@@ -127,14 +127,14 @@ public sealed class PcPairingService
         };
     }
 
-    /// <summary>O par aprovado, para o Service usar — null se nao ha um pronto a usar (so os dados; a troca e do Service).</summary>
+    /// <summary>The approved pair, for the Service to use — null when none is ready to use (only the data; the exchange is the Service's).</summary>
     public PairingRecord? TakeApproved()
     {
         lock (_gate)
             return _record?.Approved is not null ? _record : null;
     }
 
-    /// <summary>Terminou (usado ou abandonado).</summary>
+    /// <summary>Finished (used or abandoned).</summary>
     public void Complete()
     {
         lock (_gate)
@@ -194,7 +194,7 @@ public sealed class PcPairingService
                 return;
             }
 
-            // Fora do rollout nao fica lixo de pareamento no PC.
+            // Outside the rollout no pairing leftovers stay on the PC.
             if (!_needed())
             {
                 if (record is not null) Complete();
@@ -218,7 +218,7 @@ public sealed class PcPairingService
         finally { _tick.Release(); }
     }
 
-    /// <summary>Teto de aberturas junto com o backoff de 429.</summary>
+    /// <summary>Cap on openings, together with the 429 backoff.</summary>
     private bool MayCreate(DateTimeOffset now)
     {
         // Example: with 6 openings in the last hour, no new opening happens until the oldest is
@@ -267,13 +267,13 @@ public sealed class PcPairingService
         };
         if (refresh) body["refresh"] = true;
 
-        // Renovacao vai pelas rotas irmas da que abriu o par; abertura nova, pelas da configuracao.
+        // A renewal goes through the sibling routes of the one that opened the pair; a new opening, through the configured ones.
         var bases = existing is not null && !string.IsNullOrEmpty(existing.BaseUrl)
             ? PairingRoutes.Siblings(existing.BaseUrl) : PairingRoutes.For(cfg);
         var started = System.Diagnostics.Stopwatch.StartNew();
         var traces = new List<RouteTrace>();
         var (ranked, _, candidates) = await RankAsync(bases, traces, ct);
-        // A que caiu ha pouco vai por ultimo.
+        // The one that failed recently goes last.
         var order = ranked.Where(b => !Suspect(_createSuspect, b, now)).Concat(ranked.Where(b => Suspect(_createSuspect, b, now))).ToArray();
 
         // A creation runs with an existing record only when it is a renewal, so repeating it on
@@ -290,8 +290,8 @@ public sealed class PcPairingService
                 traces.Add(new RouteTrace(Host(baseUrl), "not-tried-deadline", 0, Array.Empty<string>()));
                 continue;
             }
-            // Renovacao pode ser repetida: divide o que sobra entre as rotas que faltam, com piso.
-            // Abertura nova usa tudo o que sobra.
+            // A renewal may be repeated: what is left is shared among the remaining routes, with a floor.
+            // A new opening uses all that is left.
             using var budget = CancellationTokenSource.CreateLinkedTokenSource(ct);
             // Renewal example: 20s left with 3 reachable routes gives 20/3 ≈ 6.7s to the first
             // POST, which the 7s floor raises to 7s. The last reachable route gets everything that
@@ -308,8 +308,9 @@ public sealed class PcPairingService
             if (create.Trace is { } ct_) traces.Add(ct_);
             var (result, body_) = create;
 
-            // So tenta na outra rota se chegar a dizer "nao" do lado dela. Timeout depois do POST pode ja ter
-            // aberto — repetir em outra rota abriria um segundo par e o agente guardaria o perdedor em silencio.
+            // The other route is tried only if this one got as far as saying "no" on its side. A timeout after the POST
+            // may already have opened it — repeating on another route would open a second pair and the agent would
+            // silently keep the loser.
             if (result == PairingCallResult.Unavailable && !idempotent && !create.NotSent)
             {
                 lock (_gate)
@@ -329,13 +330,13 @@ public sealed class PcPairingService
                 // The reply already says approved, so the pairing is moved to the answering route
                 // and the poll records the approval.
                 case PairingCallResult.Ok when existing is not null && body_?.State == "approved":
-                    // Renovacao respondida ja aprovada: o par vira Approved pelo poll.
+                    // A renewal answered as already approved: the pair becomes Approved through the poll.
                     lock (_gate) { _refreshWanted = false; existing!.BaseUrl = baseUrl; }
                     await PollAsync(existing!, ct);
                     return;
                 case PairingCallResult.Ok when body_?.PairingId?.Length > 0 && body_.Code?.Length > 0:
                 {
-                    // Sem segredo na resposta, vale o do par guardado se for o mesmo pairingId.
+                    // With no secret in the reply, the stored pair's secret holds if it is the same pairingId.
                     var secret = !string.IsNullOrEmpty(body_.PairingSecret) ? body_.PairingSecret!
                         : string.Equals(body_.PairingId, existing?.PairingId, StringComparison.Ordinal) ? existing!.PairingSecret : null;
                     if (string.IsNullOrEmpty(secret))
@@ -380,7 +381,7 @@ public sealed class PcPairingService
                     lock (_gate) _error = "refused";
                     RemoteLog.Warn("pairing", "pairing refused by the server", new { host = new Uri(baseUrl).Host });
                     return;
-                // Unavailable fora do caso nao-repetivel, e Gone numa abertura nova: tenta a proxima rota.
+                // Unavailable outside the non-repeatable case, and Gone on a new opening: the next route is tried.
             }
         }
 
@@ -390,7 +391,7 @@ public sealed class PcPairingService
                 trace = traces.Select(t => t.ToString()).ToArray() });
     }
 
-    /// <summary>Tempo de cada POST numa sequencia com <paramref name="reachable"/> rotas: rateio de quem ainda nao foi, com piso.</summary>
+    /// <summary>Time for each POST in a sequence with <paramref name="reachable"/> routes: a share among those not yet tried, with a floor.</summary>
     internal TimeSpan PostBudget(TimeSpan left, int index, int reachable)
     {
         // Routes past the reachable count leave remaining at 0, so they also get all of the time
@@ -411,11 +412,11 @@ public sealed class PcPairingService
     private static string Host(string baseUrl) =>
         Uri.TryCreate(baseUrl, UriKind.Absolute, out var u) ? u.Host : "?";
 
-    /// <summary>Prova de vida das rotas: a ordem salva nao prova que a rota funciona agora.</summary>
+    /// <summary>Proof of life for the routes: the saved order does not prove that a route works now.</summary>
     private async Task<(IReadOnlyList<string> Ranked, int Reachable, int Candidates)> RankAsync(
         IReadOnlyList<string> bases, List<RouteTrace> traces, CancellationToken ct, bool probeAlways = false)
     {
-        // Com uma candidata so o ranking nao muda nada, a menos que a sondagem seja pedida.
+        // With a single candidate the ranking changes nothing, unless the probe is asked for.
         if (bases.Count == 0 || (bases.Count < 2 && !probeAlways)) return (bases, bases.Count, bases.Count);
 
         var pendingAtWin = new HashSet<int>();
@@ -434,7 +435,7 @@ public sealed class PcPairingService
                 // probes.
                 if (done.Result.Result == PairingCallResult.Ok) { first = Array.IndexOf(probes, done); break; }
             }
-            // As rotas anteriores a vencedora ainda pendentes ganham uma folga curta.
+            // Routes ahead of the winner that are still pending get a short grace.
             if (first > 0)
             {
                 var window = probes.Take(first).Where(p => !p.IsCompleted).ToArray();
@@ -469,7 +470,7 @@ public sealed class PcPairingService
         return (order, reachable.Length, ranked.Count());
     }
 
-    /// <summary>Sonda uma rota; falha ou cancelamento vira Unavailable com o rastro.</summary>
+    /// <summary>Probes one route; a failure or cancellation becomes Unavailable with the trace.</summary>
     private async Task<PairingReply<object?>> ProbeSafeAsync(string baseUrl, CancellationToken ct)
     {
         var sw = System.Diagnostics.Stopwatch.StartNew();
@@ -479,16 +480,16 @@ public sealed class PcPairingService
     }
 
     /// <summary>
-    /// Polls seguidos sem resposta: passa o par para outra entrada do mesmo backend, se alguma responde.
+    /// Consecutive polls without an answer: the pair moves to another entry point of the same backend, if one answers.
     /// </summary>
     private async Task SwitchRouteAsync(PairingRecord record, RouteTrace? lastPoll, CancellationToken ct)
     {
-        // O poll nao abre nada: outra entrada do mesmo backend acha o mesmo par.
+        // The poll opens nothing: another entry point of the same backend finds the same pair.
         var from = record.BaseUrl;
         var now = _clock();
         var tail = PairingRoutes.Siblings(from).Skip(1).ToArray();
         var fresh = tail.Where(b => !Suspect(_pollFailed, b, now)).ToArray();
-        var candidates = fresh.Length > 0 ? fresh : tail;   // todas sob suspeita: tenta assim mesmo
+        var candidates = fresh.Length > 0 ? fresh : tail;   // all under suspicion: tried anyway
         var traces = new List<RouteTrace>();
         if (lastPoll is not null) traces.Add(lastPoll);
         if (candidates.Length == 0)
@@ -499,7 +500,7 @@ public sealed class PcPairingService
             return;
         }
 
-        // Sondado sempre, mesmo com uma candidata so.
+        // Always probed, even with a single candidate.
         var (ranked, reachable, _) = await RankAsync(candidates, traces, ct, probeAlways: true);
         // Only Ok and RateLimited routes count. A route still pending at the win is not chosen.
         var next = ranked.Take(reachable).FirstOrDefault();
@@ -513,12 +514,12 @@ public sealed class PcPairingService
 
         lock (_gate)
         {
-            if (!ReferenceEquals(_record, record)) return;   // o par mudou antes de chegar aqui (aprovou, abandonou)
+            if (!ReferenceEquals(_record, record)) return;   // the pair changed before this point (approved, abandoned)
             record.BaseUrl = next;
             // The route that stopped answering goes last for SuspectHold on later switches.
             _pollFailed[from] = now + SuspectHold;
         }
-        _store.Save(record);   // sem isso a troca nao sobrevive ao restart
+        _store.Save(record);   // without this the switch does not survive a restart
         _pollMisses = 0;
         RemoteLog.Info("pairing", "pairing moved to another entry point of the same backend", new { pairingId = record.PairingId, from = Host(from), to = Host(next), trace = traces.Select(t => t.ToString()).ToArray() });
     }
@@ -557,8 +558,8 @@ public sealed class PcPairingService
                     lock (_gate) { if (ReferenceEquals(_record, record)) record.ExpiresAt = record.ExpiresAt < _clock() ? record.ExpiresAt : _clock(); }
                 else
                 {
-                    // O backend pode trocar code e expiresAt durante a espera: guarda os novos,
-                    // na memoria e no disco.
+                    // The backend may change code and expiresAt during the wait: the new ones are kept,
+                    // in memory and on disk.
                     if (status.Code is { Length: > 0 } c && c != record.Code || status.ExpiresAt is not null && status.ExpiresAt != record.ExpiresAt)
                     {
                         // The values are changed under the lock because Snapshot reads the record
@@ -569,7 +570,7 @@ public sealed class PcPairingService
                 }
                 break;
             default:
-                // Sem resposta (ou resposta vazia): conta como falha e, repetida, troca de entrada.
+                // No answer (or an empty answer): counts as a failure and, repeated, switches the entry point.
                 if (++_pollMisses >= PollMissesBeforeSwitch) await SwitchRouteAsync(record, reply.Trace, ct);
                 break;
         }
