@@ -32,10 +32,10 @@ public sealed class NetModeMemory
     internal bool Worked(bool direct)
     {
         int wanted = direct ? 2 : 1;
-        int was = Interlocked.Exchange(ref _mode, wanted);
+        int previous = Interlocked.Exchange(ref _mode, wanted);
         // Proxy first is the default order, so the first success through it is not logged, but the
         // first success direct is. Example: 0→1 gives false, 1→2 true, 2→2 false.
-        return was != wanted && (was != 0 || direct); // log the switch, not every request
+        return previous != wanted && (previous != 0 || direct); // log the switch, not every request
     }
 }
 
@@ -139,9 +139,9 @@ public sealed class ProxyFallbackHandler : HttpMessageHandler
         request.Version = HttpVersion.Version11;
         request.VersionPolicy = HttpVersionPolicy.RequestVersionExact;
 
-        var look = Stopwatch.StartNew();
+        var lookup = Stopwatch.StartNew();
         var (proxy, slow) = request.RequestUri is { } u ? await _resolver.ResolveAsync(u, ct) : (null, false);
-        if (slow) lock (attempts) attempts.Add(new("proxy", "wpad", "lookup-slow", look.ElapsedMilliseconds));
+        if (slow) lock (attempts) attempts.Add(new("proxy", "wpad", "lookup-slow", lookup.ElapsedMilliseconds));
         string? proxyName = proxy is null ? null : Describe(proxy);
         // With no proxy (none named, bypassed, or lookup slow) only direct is tried. Otherwise the
         // route that worked last goes first, and proxy goes first while nothing is known.
